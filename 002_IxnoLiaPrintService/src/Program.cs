@@ -28,7 +28,7 @@ public sealed class LiveTemplateSyncClient : ILiveTemplateSyncClient
                 {
                     System.Net.HttpStatusCode.Unauthorized => "helper_credential_invalid",
                     System.Net.HttpStatusCode.Forbidden => "entitlement_denied",
-                    System.Net.HttpStatusCode.TooManyRequests => "rate_limited",
+                    (System.Net.HttpStatusCode)429 => "rate_limited",
                     _ => "template_sync_unavailable"
                 };
                 TimeSpan? retryAfter = response.Headers.RetryAfter?.Delta;

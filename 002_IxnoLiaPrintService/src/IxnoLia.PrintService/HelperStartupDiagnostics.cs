@@ -33,26 +33,26 @@ public sealed class HelperStartupDiagnostics
 
   public void Record(
     string stage,
-    int retryCount = 0,
+    int retryAttempt = 0,
     string? reason = null,
-    Exception? exception = null,
+    Exception? error = null,
     int? exitCode = null,
     bool? cancellationRequested = null,
     bool? shutdownRequested = null,
-    bool? serviceCompletedNormally = null)
+    bool? completedNormally = null)
   {
     var entry = new HelperStartupEntry(
       DateTimeOffset.UtcNow,
       stage,
       _commit,
       Environment.ProcessId,
-      retryCount,
+      retryAttempt,
       reason,
-      exception?.GetType().Name,
+      error?.GetType().Name,
       exitCode,
       cancellationRequested,
       shutdownRequested,
-      serviceCompletedNormally);
+      completedNormally);
     lock (Gate)
     {
       TryWrite(FallbackPath, entry);

@@ -65,6 +65,7 @@ public sealed class HelperAccountApiClient(HttpClient httpClient) : IHelperAccou
 
     public async Task<CachedLiveAuthorization> ValidateAsync(
         string credential,
+        HelperClientIdentity client,
         CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(
@@ -149,9 +150,7 @@ public sealed class HelperAccountApiClient(HttpClient httpClient) : IHelperAccou
         var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         _ = body;
         throw new HttpRequestException(
-            "helper_account_backend_unavailable",
-            null,
-            response.StatusCode);
+            "helper_account_backend_unavailable");
     }
 
     private sealed record PairingStartWire(

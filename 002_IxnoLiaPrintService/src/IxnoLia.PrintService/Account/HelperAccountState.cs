@@ -66,7 +66,7 @@ public sealed class HelperAccountStateStore(string path)
         {
             return new HelperAccountState(null, null, Array.Empty<ProtectedShowAuthorization>(), false, null, null, null);
         }
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var state = await JsonSerializer.DeserializeAsync<HelperAccountState>(stream, JsonDefaults.Options, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidDataException("helper_account_state_invalid");
         return state with { RecentShows = state.RecentShows ?? Array.Empty<ProtectedShowAuthorization>() };

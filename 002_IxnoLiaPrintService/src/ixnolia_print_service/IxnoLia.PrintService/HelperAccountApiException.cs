@@ -17,4 +17,5 @@ public sealed class HelperAccountApiException : Exception
     public HttpStatusCode StatusCode { get; }
     public string? EntitlementState { get; }
     public TimeSpan? RetryAfter { get; }
+    public bool NeedsReauthentication => StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or (HttpStatusCode)429 or HttpStatusCode.ServiceUnavailable;
 }

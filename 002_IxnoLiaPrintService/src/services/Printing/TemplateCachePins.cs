@@ -6,13 +6,13 @@ namespace IxnoLia.PrintService;
 /// </summary>
 public static class TemplateCachePins
 {
-    public static IReadOnlySet<string> ActiveShow(HelperAccountState state) =>
+    public static ISet<string> ActiveShow(HelperAccountState state) =>
         state.ActiveShow?.TemplateSet?.Roles.Values
             .Where(role => !role.Fallback && role.CacheRevision is not null)
             .Select(role => role.CacheRevision!)
             .ToHashSet(StringComparer.Ordinal) ?? new HashSet<string>(StringComparer.Ordinal);
 
-    public static async Task<IReadOnlySet<string>> AllAsync(
+    public static async Task<ISet<string>> AllAsync(
         HelperAccountStateStore states, JobStore jobs, CancellationToken cancellationToken = default)
     {
         var state = await states.LoadAsync(cancellationToken);

@@ -23,7 +23,7 @@ public sealed class TemplateCacheStore
         {
             return null;
         }
-        await using var stream = System.IO.File.OpenRead(CurrentPath);
+        using var stream = System.IO.File.OpenRead(CurrentPath);
         var current = await JsonSerializer.DeserializeAsync<TemplateCacheCurrent>(stream, Json, cancellationToken);
         return current is { SchemaVersion: 1, Roles.Count: 3 } &&
             current.Roles.Select(item => item.Role).SequenceEqual(LiveTemplateContract.Roles) &&
@@ -44,7 +44,7 @@ public sealed class TemplateCacheStore
         {
             return null;
         }
-        await using var stream = System.IO.File.OpenRead(path);
+        using var stream = System.IO.File.OpenRead(path);
         return await JsonSerializer.DeserializeAsync<TemplateCacheManifest>(stream, Json, cancellationToken);
     }
 
@@ -80,7 +80,7 @@ public sealed class TemplateCacheStore
             // immutable local source.
             try
             {
-                await using var input = System.IO.File.OpenRead(compiledPath);
+                using var input = System.IO.File.OpenRead(compiledPath);
                 var cached = await JsonSerializer.DeserializeAsync<CompiledTemplate>(input, Json, cancellationToken);
                 if (cached is not null && cached.Role == role.Role && cached.TemplateId == role.TemplateId &&
                     compiler.IsCurrent(cached, role.ContentHash, definition))
@@ -136,7 +136,7 @@ public sealed class TemplateCacheStore
         {
             throw new InvalidDataException("frozen_template_revision_missing");
         }
-        await using var stream = System.IO.File.OpenRead(manifestPath);
+        using var stream = System.IO.File.OpenRead(manifestPath);
         var manifest = await JsonSerializer.DeserializeAsync<TemplateCacheManifest>(stream, Json, cancellationToken)
             ?? throw new InvalidDataException("frozen_template_manifest_invalid");
         return new TemplateCacheCurrent(
@@ -317,7 +317,7 @@ public sealed class TemplateCacheStore
             TemplateCacheManifest? existing = null;
             try
             {
-                await using var input = System.IO.File.OpenRead(System.IO.Path.Combine(revisionPath, "manifest.json"));
+                using var input = System.IO.File.OpenRead(System.IO.Path.Combine(revisionPath, "manifest.json"));
                 existing = await JsonSerializer.DeserializeAsync<TemplateCacheManifest>(input, Json, cancellationToken);
             }
             catch (Exception error) when (error is IOException or JsonException)
@@ -419,7 +419,7 @@ public sealed class TemplateCacheStore
     private static async System.Threading.Tasks.Task WriteBytesFlushedAsync(string path, byte[] bytes, System.Threading.CancellationToken cancellationToken)
     {
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        await using var stream = new System.IO.FileStream(path, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, bufferSize: 81920, options: System.IO.FileOptions.WriteThrough | System.IO.FileOptions.Asynchronous);
+        using var stream = new System.IO.FileStream(path, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, bufferSize: 81920, options: System.IO.FileOptions.WriteThrough | System.IO.FileOptions.Asynchronous);
         await stream.WriteAsync(bytes, cancellationToken);
         await stream.FlushAsync(cancellationToken);
         stream.Flush(flushToDisk: true);

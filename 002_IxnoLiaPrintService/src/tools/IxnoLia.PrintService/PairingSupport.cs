@@ -29,7 +29,8 @@ public sealed record CachedLiveAuthorization(
     string EntitlementState,
     string AuthorizationId,
     DateTimeOffset ValidatedAt,
-    DateTimeOffset ValidUntil);
+    DateTimeOffset ValidUntil,
+    int RecommendedRefreshSeconds = 0);
 
 /// <summary>
 /// One show remains authorized only until the granted authorization boundary.

@@ -29,9 +29,9 @@ public sealed class HelperAccountCoordinator
         IHelperUrlLauncher? launcher = null,
         TimeProvider? timeProvider = null,
         Func<TimeSpan, CancellationToken, Task>? delay = null,
-        IShowTemplateFreezer? templateFreezer = null)
+        IShowTemplateFreezer? templateRuntime = null)
     {
-        this.api = api; this.credentials = credentials; this.states = states; this.templateFreezer = templateFreezer;
+        this.api = api; this.credentials = credentials; this.states = states; this.templateFreezer = templateRuntime;
         clock = timeProvider ?? TimeProvider.System;
         browser = launcher ?? new ShellHelperUrlLauncher();
         wait = delay ?? Task.Delay;
@@ -305,7 +305,7 @@ public sealed class HelperAccountCoordinator
         }
         catch (HelperAccountApiException error) when (error.NeedsReauthentication)
         {
-            if (error.StatusCode is HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable)
+            if (error.StatusCode is (HttpStatusCode)429 or HttpStatusCode.ServiceUnavailable)
             {
                 var until = clock.GetUtcNow() + (error.RetryAfter ?? DefaultRateLimitRetry);
                 var waiting = state with
@@ -314,7 +314,7 @@ public sealed class HelperAccountCoordinator
                     LastError = error.Code ?? "backend_unavailable"
                 };
                 await states.SaveAsync(waiting, cancellationToken);
-                return CachedOrFailure(waiting, waiting.LastError);
+                return (waiting, CachedOrFailure(waiting, waiting.LastError));
             }
             if (state.PendingUnpair) await CompleteUnpairAsync(state, cancellationToken);
             else

@@ -20,43 +20,29 @@ public interface IHelperTrayLocalClient
         CancellationToken cancellationToken = default);
 
     Task<HelperTraySetupStatus?> GetSetupStatusAsync(
-        CancellationToken cancellationToken = default)
-        => Task.FromResult<HelperTraySetupStatus?>(null);
+        CancellationToken cancellationToken = default);
 
     Task<HelperTrayPrinterList> ListPrintersAsync(
-        CancellationToken cancellationToken = default)
-        => Task.FromResult(new HelperTrayPrinterList(
-            Array.Empty<HelperTrayPrinter>(),
-            null));
+        CancellationToken cancellationToken = default);
 
     Task<HelperTrayCommandResult> ConfigurePrinterAsync(
         string queueName,
         PrintGeometry geometry,
-        CancellationToken cancellationToken = default)
-        => Task.FromResult(
-            new HelperTrayCommandResult(false, "helper_owned_setup_unavailable"));
+        CancellationToken cancellationToken = default);
 
     Task<HelperTrayCommandResult> ConfigureTemplateAsync(
         string templateId,
-        CancellationToken cancellationToken = default)
-        => Task.FromResult(
-            new HelperTrayCommandResult(false, "helper_owned_setup_unavailable"));
+        CancellationToken cancellationToken = default);
 
     Task<HelperTrayCommandResult> EnableLivePrintingAsync(
         string? testJobId,
-        CancellationToken cancellationToken = default)
-        => Task.FromResult(
-            new HelperTrayCommandResult(false, "helper_owned_setup_unavailable"));
+        CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<HelperTrayRecentJob>> RecentJobsAsync(
-        CancellationToken cancellationToken = default)
-        => Task.FromResult<IReadOnlyList<HelperTrayRecentJob>>(
-            Array.Empty<HelperTrayRecentJob>());
+        CancellationToken cancellationToken = default);
 
     Task<HelperTrayCommandResult> ReprintLastAsync(
-        CancellationToken cancellationToken = default)
-        => Task.FromResult(
-            new HelperTrayCommandResult(false, "helper_owned_setup_unavailable"));
+        CancellationToken cancellationToken = default);
 }
 
 public sealed class NamedPipeHelperTrayClient : IHelperTrayLocalClient
@@ -239,13 +225,13 @@ public sealed class NamedPipeHelperTrayClient : IHelperTrayLocalClient
             var store = NativeBridgeConfigurationStore.ForResident(dataDirectory);
             var configuration = store.Load();
             capability = store.UnprotectCapability(configuration);
-            await using var client = await ConnectAsync(
+            using var client = await ConnectAsync(
                 configuration.PipeName,
                 cancellationToken);
             var hello = await ExchangeAsync(
                 client,
                 "hello",
-                new { clientCapability = Convert.ToBase64String(capability) },
+                new { capability = Convert.ToBase64String(capability) },
                 cancellationToken);
             return Boolean(hello, "ok")
                 ? await ExchangeAsync(client, type, payload, cancellationToken)
@@ -284,7 +270,7 @@ public sealed class NamedPipeHelperTrayClient : IHelperTrayLocalClient
         object payload,
         CancellationToken cancellationToken)
     {
-        await using var client = await ConnectAsync(pipeName, cancellationToken);
+        using var client = await ConnectAsync(pipeName, cancellationToken);
         return await ExchangeAsync(client, type, payload, cancellationToken);
     }
 

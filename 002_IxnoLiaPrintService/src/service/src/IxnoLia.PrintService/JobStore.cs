@@ -33,7 +33,7 @@ public sealed class JobStore
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_databasePath))!);
-        await using var connection = await OpenAsync(cancellationToken);
+        using var connection = await OpenAsync(cancellationToken);
         var command = connection.CreateCommand();
         command.CommandText = """
 PRAGMA journal_mode=WAL;
@@ -81,7 +81,7 @@ CREATE INDEX IF NOT EXISTS ix_usage_outbox_pending
         var connection = new SqliteConnection(ConnectionString);
         await connection.OpenAsync(cancellationToken);
         var command = connection.CreateCommand();
-        await using var disposeCommand = command;
+        using var disposeCommand = command;
         command.CommandText = "PRAGMA foreign_keys=ON; PRAGMA busy_timeout=5000;";
         await command.ExecuteNonQueryAsync(cancellationToken);
         return connection;
@@ -100,12 +100,12 @@ CREATE INDEX IF NOT EXISTS ix_usage_outbox_pending
         var now = _time.GetUtcNow().ToString("O");
         var jobId = Guid.NewGuid().ToString("D");
 
-        await using var connection = await OpenAsync(cancellationToken);
+        using var connection = await OpenAsync(cancellationToken);
         SqliteTransaction? transaction = null;
         try
         {
             transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
-            await using (var insert = connection.CreateCommand())
+            using (var insert = connection.CreateCommand())
             {
                 insert.Transaction = transaction;
                 insert.CommandText = """
@@ -136,61 +136,61 @@ VALUES($job,'whatnot',$event,$purpose,$type,$show,$number,$title,$buyer,$price,$
                 return new(true,"already_received",existing.JobId,existing.EventId,existing.Status,null);
             return new(false,"event_conflict",existing?.JobId,value.EventId,existing?.Status,"eventId was reused with different canonical content");
         }
-        finally { if (transaction is not null) await transaction.DisposeAsync(); }
+        finally { if (transaction is not null) transaction.Dispose(); }
     }
 
     public async Task<JobRecord?> FindByEventAsync(string eventId,string purpose,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();c.CommandText="SELECT * FROM jobs WHERE source='whatnot' AND event_id=$event AND purpose=$purpose";
-        Add(c,"$event",eventId);Add(c,"$purpose",purpose);await using var r=await c.ExecuteReaderAsync(cancellationToken);
+        Add(c,"$event",eventId);Add(c,"$purpose",purpose);using var r=await c.ExecuteReaderAsync(cancellationToken);
         return await r.ReadAsync(cancellationToken)?Read(r):null;
     }
 
     public async Task<JobRecord?> FindByJobAsync(string jobId,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
+        using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
         c.CommandText="SELECT * FROM jobs WHERE job_id=$job";Add(c,"$job",jobId);
-        await using var r=await c.ExecuteReaderAsync(cancellationToken);return await r.ReadAsync(cancellationToken)?Read(r):null;
+        using var r=await c.ExecuteReaderAsync(cancellationToken);return await r.ReadAsync(cancellationToken)?Read(r):null;
     }
 
     public async Task<IReadOnlyList<JobRecord>> RecentJobsAsync(int limit=20,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
+        using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
         c.CommandText="SELECT * FROM jobs ORDER BY received_at DESC LIMIT $limit";Add(c,"$limit",Math.Clamp(limit,1,100));
-        var result=new List<JobRecord>();await using var r=await c.ExecuteReaderAsync(cancellationToken);
+        var result=new List<JobRecord>();using var r=await c.ExecuteReaderAsync(cancellationToken);
         while(await r.ReadAsync(cancellationToken))result.Add(Read(r));return result;
     }
 
     public async Task<JobRecord?> LatestJobByPurposeAsync(string purpose,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
+        using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
         c.CommandText="SELECT * FROM jobs WHERE purpose=$purpose ORDER BY received_at DESC LIMIT 1";Add(c,"$purpose",purpose);
-        await using var r=await c.ExecuteReaderAsync(cancellationToken);return await r.ReadAsync(cancellationToken)?Read(r):null;
+        using var r=await c.ExecuteReaderAsync(cancellationToken);return await r.ReadAsync(cancellationToken)?Read(r):null;
     }
 
     public async Task<JobRecord?> NextQueuedAsync(string printMode="fake",CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
+        using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
         c.CommandText="SELECT * FROM jobs WHERE status='queued' AND print_mode=$printMode ORDER BY received_at LIMIT 1";
         Add(c,"$printMode",printMode);
-        await using var r=await c.ExecuteReaderAsync(cancellationToken);
+        using var r=await c.ExecuteReaderAsync(cancellationToken);
         return await r.ReadAsync(cancellationToken)?Read(r):null;
     }
 
     public async Task TransitionAsync(string jobId,string next,string? reason=null,CancellationToken cancellationToken=default,SpoolResult? spool=null)
     {
-        await using var connection=await OpenAsync(cancellationToken);
-        await using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
+        using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         var readCommand=connection.CreateCommand();readCommand.Transaction=transaction;
         readCommand.CommandText="SELECT status,attempt_count,purpose,event_id,event_type,print_mode,template_snapshot FROM jobs WHERE job_id=$job";
         Add(readCommand,"$job",jobId);
-        await using var reader=await readCommand.ExecuteReaderAsync(cancellationToken);
+        using var reader=await readCommand.ExecuteReaderAsync(cancellationToken);
         if(!await reader.ReadAsync(cancellationToken))throw new InvalidOperationException("job_not_found");
         var prior=reader.GetString(0);int attempts=reader.GetInt32(1);var purpose=reader.GetString(2);
         var eventId=reader.GetString(3);var eventType=reader.GetString(4);var storedPrintMode=reader.GetString(5);
         var templateJson=reader.IsDBNull(6)?null:reader.GetString(6);
-        await reader.DisposeAsync();
+        reader.Dispose();
         if(!JobStates.CanTransition(prior,next))throw new InvalidOperationException($"illegal_state_transition:{prior}:{next}");
         if(next=="rendering")attempts++;
         var now=_time.GetUtcNow().ToString("O");
@@ -235,7 +235,7 @@ ON CONFLICT(usage_event_id) DO NOTHING
 
     public async Task RecordRenderAsync(string jobId,RenderArtifact artifact,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var command=connection.CreateCommand();
         command.CommandText="""
 UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_dpi=$dpi,
@@ -247,7 +247,7 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
     }
     public async Task RecoverAsync(CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();c.CommandText="SELECT job_id,status FROM jobs WHERE status IN ('rendering','ready_to_submit','submitting')";
         var items=new List<(string Id,string Status)>();
         await using(var r=await c.ExecuteReaderAsync(cancellationToken))
@@ -267,13 +267,13 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
 
     public async Task<object> StatusAsync(DateTimeOffset startedAt,string version,string commit,string printMode,string? configuredPrinter,string templateId,CancellationToken cancellationToken=default,object? runtime=null,string? instanceId=null,object? authorization=null,object? templateSync=null,object? templateRouting=null,object? helperUpdate=null,object? readiness=null)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var counts=new Dictionary<string,long>(StringComparer.Ordinal);
         var countsByMode=new Dictionary<string,long>(StringComparer.Ordinal);
         {
             var c=connection.CreateCommand();
             c.CommandText="SELECT status,print_mode,COUNT(*) FROM jobs GROUP BY status,print_mode";
-            await using var r=await c.ExecuteReaderAsync(cancellationToken);
+            using var r=await c.ExecuteReaderAsync(cancellationToken);
             while(await r.ReadAsync(cancellationToken)){
                 var status=r.GetString(0);
                 var mode=r.GetString(1);
@@ -283,7 +283,7 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
             }
         }
         var state=new Dictionary<string,string>();
-        {var c=connection.CreateCommand();c.CommandText="SELECT key,value FROM service_state";await using var r=await c.ExecuteReaderAsync(cancellationToken);while(await r.ReadAsync(cancellationToken))state[r.GetString(0)]=r.GetString(1);}
+        {var c=connection.CreateCommand();c.CommandText="SELECT key,value FROM service_state";using var r=await c.ExecuteReaderAsync(cancellationToken);while(await r.ReadAsync(cancellationToken))state[r.GetString(0)]=r.GetString(1);}
         var usageCommand=connection.CreateCommand();usageCommand.CommandText="SELECT COUNT(*) FROM usage_outbox WHERE status='pending'";
         var pending=(long)(await usageCommand.ExecuteScalarAsync(cancellationToken)??0L);
 
@@ -316,22 +316,22 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
 
     public async Task RecordRejectionAsync(string code,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
-        await using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
+        using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         await SetStateAsync(connection,transaction,"last_rejected_event",$"{code}|{_time.GetUtcNow():O}",cancellationToken);
         await transaction.CommitAsync(cancellationToken);
     }
 
     public async Task<long> CountAsync(CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();c.CommandText="SELECT COUNT(*) FROM jobs";
         var value=await c.ExecuteScalarAsync(cancellationToken);return (long)(value??0L);
     }
 
     public async Task<IReadOnlyList<UsageOutboxEvent>> PendingUsageAsync(int limit=20,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();
         c.CommandText="""
 SELECT usage_event_id,event_id,operation_id,source,print_type,printed_at,quantity,attempt_count
@@ -339,7 +339,7 @@ FROM usage_outbox WHERE status='pending' ORDER BY printed_at LIMIT $limit
 """;
         Add(c,"$limit",Math.Clamp(limit,1,100));
         var result=new List<UsageOutboxEvent>();
-        await using var reader=await c.ExecuteReaderAsync(cancellationToken);
+        using var reader=await c.ExecuteReaderAsync(cancellationToken);
         while(await reader.ReadAsync(cancellationToken))
             result.Add(new(
                 reader.GetString(0), reader.GetString(1), reader.GetString(2),
@@ -351,7 +351,7 @@ FROM usage_outbox WHERE status='pending' ORDER BY printed_at LIMIT $limit
 
     public async Task AcknowledgeUsageAsync(string usageEventId,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();
         c.CommandText="UPDATE usage_outbox SET status='acknowledged',acknowledged_at=$now,last_error=NULL WHERE usage_event_id=$id AND status='pending'";
         Add(c,"$now",_time.GetUtcNow().ToString("O"));
@@ -361,7 +361,7 @@ FROM usage_outbox WHERE status='pending' ORDER BY printed_at LIMIT $limit
 
     public async Task FailUsageAttemptAsync(string usageEventId,string safeError,CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();
         c.CommandText="UPDATE usage_outbox SET attempt_count=attempt_count+1,last_attempt_at=$now,last_error=$error WHERE usage_event_id=$id AND status='pending'";
         Add(c,"$now",_time.GetUtcNow().ToString("O"));
@@ -370,11 +370,11 @@ FROM usage_outbox WHERE status='pending' ORDER BY printed_at LIMIT $limit
         await c.ExecuteNonQueryAsync(cancellationToken);
     }
 
-    public async Task<IReadOnlySet<string>> PinnedTemplateRevisionsAsync(CancellationToken cancellationToken=default)
+    public async Task<ISet<string>> PinnedTemplateRevisionsAsync(CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
+        using var connection=await OpenAsync(cancellationToken);var c=connection.CreateCommand();
         c.CommandText="SELECT template_snapshot FROM jobs WHERE status NOT IN ('printed','permanent_failure') AND template_snapshot IS NOT NULL";
-        var pinned=new HashSet<string>(StringComparer.Ordinal);await using var r=await c.ExecuteReaderAsync(cancellationToken);
+        var pinned=new HashSet<string>(StringComparer.Ordinal);using var r=await c.ExecuteReaderAsync(cancellationToken);
         while(await r.ReadAsync(cancellationToken))
         {
             var template=Deserialize<TemplateSnapshot>(r.GetString(0));
@@ -385,11 +385,11 @@ FROM usage_outbox WHERE status='pending' ORDER BY printed_at LIMIT $limit
 
     public async Task<object> RecentDiagnosticsAsync(CancellationToken cancellationToken=default)
     {
-        await using var connection=await OpenAsync(cancellationToken);
+        using var connection=await OpenAsync(cancellationToken);
         var transitions=new List<object>();
-        {var c=connection.CreateCommand();c.CommandText="SELECT prior_state,next_state,occurred_at FROM job_state_events ORDER BY sequence DESC LIMIT 20";await using var r=await c.ExecuteReaderAsync(cancellationToken);while(await r.ReadAsync(cancellationToken))transitions.Add(new{priorState=r.IsDBNull(0)?null:r.GetString(0),nextState=r.GetString(1),occurredAt=r.GetString(2)});}
+        {var c=connection.CreateCommand();c.CommandText="SELECT prior_state,next_state,occurred_at FROM job_state_events ORDER BY sequence DESC LIMIT 20";using var r=await c.ExecuteReaderAsync(cancellationToken);while(await r.ReadAsync(cancellationToken))transitions.Add(new{priorState=r.IsDBNull(0)?null:r.GetString(0),nextState=r.GetString(1),occurredAt=r.GetString(2)});}
         var errors=new List<object>();
-        {var c=connection.CreateCommand();c.CommandText="SELECT next_state,occurred_at,reason FROM job_state_events WHERE next_state IN ('retryable_failure','permanent_failure','unknown_submission') ORDER BY sequence DESC LIMIT 20";await using var r=await c.ExecuteReaderAsync(cancellationToken);while(await r.ReadAsync(cancellationToken))errors.Add(new{state=r.GetString(0),occurredAt=r.GetString(1),message=r.IsDBNull(2)?null:r.GetString(2)[..Math.Min(256,r.GetString(2).Length)]});}
+        {var c=connection.CreateCommand();c.CommandText="SELECT next_state,occurred_at,reason FROM job_state_events WHERE next_state IN ('retryable_failure','permanent_failure','unknown_submission') ORDER BY sequence DESC LIMIT 20";using var r=await c.ExecuteReaderAsync(cancellationToken);while(await r.ReadAsync(cancellationToken))errors.Add(new{state=r.GetString(0),occurredAt=r.GetString(1),message=r.IsDBNull(2)?null:r.GetString(2)[..Math.Min(256,r.GetString(2).Length)]});}
         return new{transitions,errors};
     }
 
@@ -438,7 +438,7 @@ FROM usage_outbox WHERE status='pending' ORDER BY printed_at LIMIT $limit
     private static async Task<bool> HasColumnAsync(SqliteConnection connection,string name,CancellationToken cancellationToken)
     {
         var c=connection.CreateCommand();c.CommandText="PRAGMA table_info(jobs)";
-        await using var r=await c.ExecuteReaderAsync(cancellationToken);
+        using var r=await c.ExecuteReaderAsync(cancellationToken);
         while(await r.ReadAsync(cancellationToken))if(r.GetString(1)==name)return true;
         return false;
     }

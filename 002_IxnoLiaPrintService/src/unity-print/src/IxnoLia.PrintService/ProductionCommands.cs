@@ -47,7 +47,7 @@ public static class ProductionCommands
                     var approveDevelopmentOriginChange = args.Contains("--allow-development-origin-change", StringComparer.Ordinal);
                     var approveOwnedMigration = args.Contains("--migrate-owned-development-bridge", StringComparer.Ordinal);
                     var replaceOwnedInstallation = args.Contains("--replace-owned-installation", StringComparer.Ordinal);
-                    if (replaceOwnedInstallation && (developmentHost || extensionId != "PRODUCTION_EXTENSION_ID"))
+                    if (replaceOwnedInstallation && (developmentHost || extensionId != OwnedHelperRuntimeInspector.ApprovedProductionExtensionId))
                         throw new InvalidOperationException("Owned installation replacement requires the approved production host and extension ID.");
                     if (!Directory.Exists(source) || !File.Exists(Path.Combine(source, "IxnoLia.PrintHelper.exe")) || !File.Exists(Path.Combine(source, "IxnoLia.PrintService.exe")))
                         throw new InvalidDataException("A published helper and broker must both exist in --source.");
@@ -537,7 +537,7 @@ public static class ProductionCommands
     {
         try
         {
-            await using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await client.ConnectAsync(1_500);
             if (capability != null)
             {
@@ -556,10 +556,10 @@ public static class ProductionCommands
 
     static byte[] Envelope(string type, object? payload) => JsonSerializer.SerializeToUtf8Bytes(new
     {
-        version = 1,
-        nonce = Guid.NewGuid().ToString("D"),
+        protocolVersion = 1,
+        requestId = Guid.NewGuid().ToString("D"),
         type,
-        timestamp = DateTimeOffset.UtcNow.ToString("O"),
+        sentAt = DateTimeOffset.UtcNow.ToString("O"),
         payload
     }, JsonDefaults.Options);
 
