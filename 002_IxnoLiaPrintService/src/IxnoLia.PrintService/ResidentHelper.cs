@@ -414,7 +414,7 @@ public static class ResidentHelper
                 () => (
                     printer?.Geometry.WidthMm,
                     printer?.Geometry.HeightMm),
-                null,
+                token => TemplateCachePins.AllAsync(accountStates, store, token),
                 async token => (await account.StatusAsync(token)).AccountId);
             await templateSync.InitializeAsync(lifetime.Token);
             var templateResult = await templateSync.SyncAsync(lifetime.Token);

@@ -11,6 +11,30 @@ public sealed class SchemaV8TemplateCompiler
     public const int CacheVersion = 2;
     public bool IsCurrent(CompiledTemplate value, string contentHash, JsonElement definition) => value.CompiledCacheVersion == CacheVersion && value.SourceSchemaVersion == 8 && value.SourceContentHash == contentHash && value.SourceDefinitionHash == LiveTemplateCanonicalJson.Hash(definition);
 
+    public CompiledTemplate Compile(JsonElement definition, string role, string templateId, string contentHash, IReadOnlyList<ValidatedTemplateAsset> assets)
+    {
+        if (Integer(definition, "version") != 8) Fail("template_schema_version_invalid");
+        var physical = Object(definition, "physicalSize");
+        if (!definition.TryGetProperty("elements", out var source) || source.ValueKind != JsonValueKind.Array) Fail("template_elements_invalid");
+        var elements = new List<CompiledTemplateElement>();
+        var index = 0;
+        foreach (var element in source.EnumerateArray())
+        {
+            index++;
+            var id = OptionalString(element, "id") ?? $"element-{index}";
+            var field = String(element, "field");
+            var x = Decimal(element, "xMm");
+            var y = Decimal(element, "yMm");
+            var width = Decimal(element, "widthMm");
+            var height = Decimal(element, "heightMm");
+            var rotation = NormalizeRotation(Decimal(element, "rotation"));
+            elements.Add(field == "logo"
+                ? CompileImage(element, id, field, x, y, width, height, rotation, assets, null)
+                : CompileText(element, id, field, x, y, width, height, rotation));
+        }
+        return new CompiledTemplate(role, templateId, Decimal(physical, "widthMm"), Decimal(physical, "heightMm"), elements, CacheVersion, 8, contentHash, LiveTemplateCanonicalJson.Hash(definition));
+    }
+
     private static CompiledTextElement CompileText(JsonElement source, string id, string field, decimal x, decimal y, decimal width, decimal height, decimal rotation)
     {
         if (!TextFields.Contains(field)) Fail("unsupported_template_field");

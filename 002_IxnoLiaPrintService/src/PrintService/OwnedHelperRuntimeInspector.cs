@@ -13,7 +13,7 @@ public sealed record OwnedHelperReplacementPlan(bool ExistingState, bool SafeToR
 public sealed class OwnedHelperRuntimeInspector(IAuthenticodeVerifier authenticode)
 {
     public const string ApprovedProductionExtensionId = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
-    private const string ExpectedPublisher = "Example Signing Publisher, Inc.";
+    internal const string ExpectedPublisher = "Example Signing Publisher, Inc.";
     public OwnedHelperReplacementPlan Inspect(
         string dataDirectory, string installDirectory, string? startupCommand, string? productionRegistration, string? developmentRegistration)
     {

@@ -250,7 +250,7 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
         using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();c.CommandText="SELECT job_id,status FROM jobs WHERE status IN ('rendering','ready_to_submit','submitting')";
         var items=new List<(string Id,string Status)>();
-        await using(var r=await c.ExecuteReaderAsync(cancellationToken))
+        using(var r=await c.ExecuteReaderAsync(cancellationToken))
         {
             while(await r.ReadAsync(cancellationToken))items.Add((r.GetString(0),r.GetString(1)));
         }

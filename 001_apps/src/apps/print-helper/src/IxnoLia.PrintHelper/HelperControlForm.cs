@@ -313,7 +313,7 @@ internal sealed class HelperControlForm : Form
 
     private static GroupBox Section(string text, Control content, Control actions)
     {
-        var layout = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, ColumnCount = 1 };
+        var layout = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1 };
         layout.Controls.Add(content);
         layout.Controls.Add(actions);
         var group = new GroupBox { Text = text, AutoSize = true, Dock = DockStyle.Top, Padding = new(10), Margin = new(0, 0, 0, 10) };

@@ -31,7 +31,7 @@ public sealed class WindowsLabelRenderer(string? logoDataUrl = null) : ILabelRen
             else if (template.Id is "system-basic") DrawLegacy(graphics, value, template, width, height);
             else throw new InvalidOperationException($"unknown_template: {template.Id}");
         }
-        using var monochrome = bitmap.Clone(new Rectangle(0,0,width,height), PixelFormat.Format1bppIndexed); monochrome.SetResolution(template.Dpi, template.Dpi);
+        using var monochrome = MonochromeBitmap.Clone(bitmap, new Rectangle(0,0,width,height)); monochrome.SetResolution(template.Dpi, template.Dpi);
         NormalizeMonochromePadding(monochrome);
         using var stream = new MemoryStream();
         monochrome.Save(stream, ImageFormat.Bmp);
@@ -75,7 +75,7 @@ public sealed class WindowsLabelRenderer(string? logoDataUrl = null) : ILabelRen
                 DrawCompiledText(graphics, text, template.Dpi);
             }
         }
-        using var monochrome = bitmap.Clone(new Rectangle(0, 0, width, height), PixelFormat.Format1bppIndexed);
+        using var monochrome = MonochromeBitmap.Clone(bitmap, new Rectangle(0, 0, width, height));
         monochrome.SetResolution(template.Dpi, template.Dpi);
         NormalizeMonochromePadding(monochrome);
         using var stream = new MemoryStream();

@@ -1,0 +1,114 @@
+using IxnoLia.PrintService;
+using Xunit;
+
+namespace IxnoLia.Tests;
+
+public sealed class AccountTests : IDisposable
+{
+    private static int nextPort = 5130;
+    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "ixnolia-account-" + Guid.NewGuid().ToString("N"));
+    private readonly IxnoLia.BackendStub.BackendStub stub = new(Interlocked.Increment(ref nextPort));
+
+    public AccountTests()
+    {
+        Directory.CreateDirectory(dataDir);
+        stub.Start();
+    }
+
+    public void Dispose()
+    {
+        stub.Dispose();
+        Directory.Delete(dataDir, recursive: true);
+    }
+
+    [Fact]
+    public async Task SignInStoresTheDeviceCredentialAndSignOutRevokesIt()
+    {
+        var pairer = new ExistingHelperAccountPairer(Coordinator(new Browser("")));
+
+        Assert.Equal(new HelperAccountResult(true, "paired"), (await pairer.PairAsync()) with { Authorization = null });
+        var status = await Coordinator().StatusAsync();
+        Assert.Equal((true, "authorized", stub.AccountId, "active"), (status.Paired, status.State, status.AccountId, status.EntitlementState));
+        var token = await Credentials().LoadAsync(default);
+
+        Assert.Equal("unpaired", (await pairer.UnpairAsync()).Code);
+        Assert.False(Credentials().Exists);
+        var revoked = await Assert.ThrowsAsync<HelperAccountApiException>(() => Api().ValidateAsync(token!, new HelperClientIdentity(1, 0, 0, 0, "win-x64"), default));
+        Assert.Equal("helper_credential_invalid", revoked.Code);
+    }
+
+    [Theory]
+    [InlineData("&decision=deny", "pairing_denied")]
+    [InlineData(null, "pairing_expired")]
+    public async Task PairingTheUserDoesNotApproveFails(string? browserVisit, string code)
+    {
+        stub.PairingLifetime = TimeSpan.FromMilliseconds(500);
+
+        Assert.Equal(new HelperAccountResult(false, code), await Coordinator(new Browser(browserVisit)).PairAsync());
+        Assert.False(Credentials().Exists);
+    }
+
+    [Fact]
+    public async Task StartupAuthorizesFromTheStoredCredentialAndStaysAuthorizedOfflineWithinValidity()
+    {
+        await Coordinator(new Browser("")).PairAsync();
+
+        Assert.Equal((true, "authorized"), Result(await Coordinator().StartupAsync()));
+        stub.Dispose();
+        Assert.Equal((true, "authorized_offline"), Result(await Coordinator().StartupAsync()));
+        Assert.Equal("authorized_offline", (await Coordinator().StatusAsync()).State);
+    }
+
+    [Fact]
+    public async Task RevokedCredentialEndsTheAuthorization()
+    {
+        await Coordinator(new Browser("")).PairAsync();
+        await Api().RevokeAsync((await Credentials().LoadAsync(default))!, default);
+
+        Assert.Equal((false, "helper_credential_invalid"), Result(await Coordinator().StartupAsync()));
+        var status = await Coordinator().StatusAsync();
+        Assert.Equal(("helper_credential_invalid", null), (status.State, status.ValidUntil));
+    }
+
+    [Fact]
+    public async Task UnpairDuringAShowIsDeferredUntilTheShowEnds()
+    {
+        var account = Coordinator(new Browser(""));
+        await account.PairAsync();
+
+        Assert.Equal((true, "authorized"), Result(await account.BeginShowAsync("session-1", "show-1", DateTimeOffset.UtcNow)));
+        Assert.Equal("show_protected", (await account.StatusAsync()).State);
+        Assert.Equal((false, "show_not_authorized"), Result(await account.AuthorizeEventAsync("session-2")));
+        Assert.Equal((true, "unpair_deferred"), Result(await account.UnpairAsync()));
+        Assert.Equal((true, "authorized"), Result(await account.AuthorizeEventAsync("session-1")));
+        Assert.True(Credentials().Exists);
+
+        Assert.Equal((true, "ended"), Result(await account.EndShowAsync("session-1", DateTimeOffset.UtcNow)));
+        Assert.False(Credentials().Exists);
+        Assert.Equal((false, "account_pairing_required"), Result(await account.AuthorizeEventAsync("session-1")));
+    }
+
+    private static (bool, string) Result(HelperAccountResult result) => (result.Ok, result.Code);
+
+    private HelperAccountApiClient Api() => new(new HttpClient { BaseAddress = stub.BaseAddress });
+
+    private WindowsUserCredentialStore Credentials() => new(Path.Combine(dataDir, "helper-device-credential.bin"));
+
+    private HelperAccountCoordinator Coordinator(IHelperUrlLauncher? browser = null) => new(
+        Api(),
+        Credentials(),
+        new HelperAccountStateStore(Path.Combine(dataDir, "helper-account-state.json")),
+        browser,
+        delay: (_, cancellationToken) => Task.Delay(50, cancellationToken));
+
+    /// <summary>The user in the browser: visits the verification URL (with an optional suffix), or, with null, never does.</summary>
+    private sealed class Browser(string? visit) : IHelperUrlLauncher
+    {
+        public void Open(string uri)
+        {
+            if (visit is null) return;
+            using var http = new HttpClient();
+            http.GetStringAsync(uri + visit).GetAwaiter().GetResult();
+        }
+    }
+}

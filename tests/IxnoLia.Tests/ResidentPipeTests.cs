@@ -1,0 +1,196 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using IxnoLia.PrintService;
+using Xunit;
+
+namespace IxnoLia.Tests;
+
+public sealed class ResidentPipeTests : IDisposable
+{
+    private const string ExtensionId = "bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb";
+    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "ixnolia-pipe-" + Guid.NewGuid().ToString("N"));
+    private readonly string pipeName = "ixnolia-pipe-" + Guid.NewGuid().ToString("N");
+    private readonly byte[] capability = RandomNumberGenerator.GetBytes(32);
+
+    public ResidentPipeTests()
+    {
+        new HelperConfigurationStore(dataDir).Save(HelperConfiguration.Default with { PipeName = pipeName });
+        var bridge = new NativeBridgeConfigurationStore(dataDir, production: true);
+        File.WriteAllText(bridge.ConfigurationPath, JsonSerializer.Serialize(new NativeBridgeConfiguration(ExtensionId, pipeName,
+            Convert.ToBase64String(ProtectedData.Protect(capability, null, DataProtectionScope.CurrentUser))), JsonDefaults.Options));
+        File.WriteAllText(bridge.ManifestPath, JsonSerializer.Serialize(new
+        {
+            name = bridge.HostName, path = "IxnoLia.PrintService.exe", type = "stdio",
+            allowed_origins = new[] { "chrome-extension://" + ExtensionId + "/" }
+        }));
+    }
+
+    public void Dispose()
+    {
+        // The print worker may still be finishing the last job when the resident has stopped.
+        for (var attempt = 0; Directory.Exists(dataDir); attempt++)
+        {
+            try { Directory.Delete(dataDir, recursive: true); }
+            catch (IOException) when (attempt < 50) { Thread.Sleep(100); }
+        }
+    }
+
+    [Fact]
+    public async Task ResidentAnswersStatusKeepsASecondProcessOutAndStopsOnAuthenticatedShutdown()
+    {
+        using var lifetime = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        var resident = ResidentHelper.RunAsync(dataDir, lifetime.Token);
+        var status = await ReachableStatusAsync(new NamedPipeHelperTrayClient(dataDir));
+        Assert.Equal((true, false, "2.0.0"), (status.HelperAuthorized, status.PrinterConfigured, status.Version));
+
+        Assert.Equal(0, await RunSecondHelperProcessAsync());
+        Assert.Contains(Startup(), entry => entry.Stage == "HELPER_ALREADY_RUNNING" && entry.ProcessId != Environment.ProcessId);
+
+        using var client = await ConnectAsync();
+        Assert.Equal("authentication_required", Code(await ExchangeAsync(client, "shutdown", new { })));
+        Assert.Equal("authentication_failed", Code(await HelloAsync(client, RandomNumberGenerator.GetBytes(32))));
+        Assert.Equal("authentication_required", Code(await ExchangeAsync(client, "recent_jobs", new { })));
+        Assert.True(Ok(await HelloAsync(client, capability)));
+        var instanceId = (await ExchangeAsync(client, "status", new { })).GetProperty("payload").GetProperty("instanceId").GetString();
+        Assert.Equal("instance_mismatch", Code(await ExchangeAsync(client, "shutdown", new { instanceId = "another" })));
+        Assert.True(Ok(await ExchangeAsync(client, "shutdown", new { instanceId })));
+
+        Assert.Equal(0, await resident);
+        var exit = Startup().Last();
+        Assert.Equal(("HELPER_PROCESS_EXITING", "authenticated_shutdown", true), (exit.Stage, exit.Reason, exit.ServiceCompletedNormally));
+    }
+
+    [Fact]
+    public async Task TraySetsUpPrintingThenExtensionEventsPrintAndReprintLastRepeatsTheLiveJob()
+    {
+        using var lifetime = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        var resident = ResidentHelper.RunAsync(dataDir, lifetime.Token);
+        var tray = new NamedPipeHelperTrayClient(dataDir);
+        await ReachableStatusAsync(tray);
+
+        Assert.Contains((await tray.ListPrintersAsync()).Printers, printer => printer is { Name: "IxnoLia_Test", Availability: "available" });
+        Assert.True((await tray.ConfigurePrinterAsync("IxnoLia_Test", new PrintGeometry(50.8m, 25.4m, 203, false))).Ok);
+        Assert.True((await tray.ConfigureTemplateAsync("system-basic-2x1-v1")).Ok);
+        using var extension = await ConnectAsync();
+        Assert.True(Ok(await HelloAsync(extension, capability)));
+        Assert.Equal("live_printing_disabled", Code(await ExchangeAsync(extension, "submit_event", Sale("wn-1"))));
+        var test = await tray.PrintTestAsync();
+        Assert.True(test.Ok, test.Code);
+        for (var attempt = 0; attempt < 120 && (await tray.GetSetupStatusAsync())?.State != "test_confirmation_required"; attempt++)
+            await Task.Delay(250);
+        Assert.True((await tray.EnableLivePrintingAsync(test.JobId)).Ok);
+        Assert.Equal("account_pairing_required", Code(await ExchangeAsync(extension, "submit_event", Sale("wn-1"))));
+
+        using var stub = new IxnoLia.BackendStub.BackendStub(5121);
+        stub.Start();
+        Assert.True((await new HelperAccountCoordinator(
+            new HelperAccountApiClient(new HttpClient { BaseAddress = stub.BaseAddress }),
+            new WindowsUserCredentialStore(Path.Combine(dataDir, "helper-device-credential.bin")),
+            new HelperAccountStateStore(Path.Combine(dataDir, "helper-account-state.json")),
+            new VisitingBrowser(),
+            delay: (_, token) => Task.Delay(50, token)).PairAsync()).Ok);
+        Assert.True(Ok(await ExchangeAsync(extension, "show_started",
+            new { showSessionId = "session-1", showId = "show-1", startedAt = DateTimeOffset.UtcNow.ToString("O") })));
+        var live = await ExchangeAsync(extension, "submit_event", Sale("wn-1"));
+        Assert.True(Ok(live), live.ToString());
+        Assert.True((await tray.ReprintLastAsync()).Ok);
+        Assert.True(Ok(await ExchangeAsync(extension, "show_ended",
+            new { showSessionId = "session-1", endedAt = DateTimeOffset.UtcNow.ToString("O") })));
+
+        var jobs = (await tray.RecentJobsAsync()).Where(job => job.EventId == "wn-1").ToArray();
+        Assert.Equal(new[] { "live", "reprint" }, jobs.Select(job => job.Purpose.Split(':')[0]).OrderBy(purpose => purpose));
+        Assert.All(jobs, job => Assert.Equal(("alice", 7L), (job.BuyerUsername, job.EventNumber ?? 0)));
+        var status = await tray.GetStatusAsync();
+        Assert.Equal((true, SystemTemplateCatalog.Find("system-basic-2x1-v1")!.DisplayName), (status.ReadyForLiveEvents, status.Template));
+        lifetime.Cancel();
+        Assert.Equal(0, await resident);
+    }
+
+    [Fact]
+    public async Task FramesAreLittleEndianLengthPrefixedAndEndCleanlyOnlyBeforeAHeader()
+    {
+        var stream = new MemoryStream();
+        await NamedPipeProtocol.WriteFrameAsync(stream, Encoding.UTF8.GetBytes("{\"a\":1}"));
+        Assert.Equal(new byte[] { 7, 0, 0, 0 }, stream.ToArray().Take(4));
+        stream.Position = 0;
+        Assert.Equal("{\"a\":1}", Encoding.UTF8.GetString((await NamedPipeProtocol.ReadFrameAsync(stream))!));
+        Assert.Null(await NamedPipeProtocol.ReadFrameAsync(stream));
+        await Assert.ThrowsAsync<EndOfStreamException>(() => NamedPipeProtocol.ReadFrameAsync(new MemoryStream(new byte[] { 7, 0, 0, 0, 1 })));
+        await Assert.ThrowsAsync<InvalidDataException>(() => NamedPipeProtocol.WriteFrameAsync(new MemoryStream(), new byte[1024 * 1024 + 1]));
+    }
+
+    [Fact]
+    public async Task StartupStepsRetryTransientFailuresOnly()
+    {
+        var diagnostics = new HelperStartupDiagnostics(dataDir);
+        var calls = 0;
+        Assert.Equal("ready", await HelperStartupRetry.RunAsync(
+            _ => ++calls < 3 ? throw new IOException("busy") : Task.FromResult("ready"), "database_retrying", diagnostics, default));
+        Assert.Equal(2, Startup().Count(entry => entry is { Stage: "HELPER_STARTUP_RETRY", Reason: "database_retrying" }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => HelperStartupRetry.RunAsync<string>(
+            _ => { calls++; throw new InvalidDataException("helper_configuration_invalid"); }, "configuration_file_unavailable", diagnostics, default));
+        Assert.Equal(4, calls);
+    }
+
+    private static object Sale(string eventId) => new
+    {
+        eventId, source = "whatnot", eventType = "auction_sale", showId = "show-1", eventNumber = 7, itemTitle = "Vintage mug",
+        buyerUsername = "alice", price = 12.5m, currency = "USD", quantity = 1, detectedAt = DateTimeOffset.UtcNow.ToString("O"),
+        showSessionId = "session-1", eventRole = "auction"
+    };
+
+    private async Task<int> RunSecondHelperProcessAsync()
+    {
+        var helper = Path.Combine(AppContext.BaseDirectory, "IxnoLia.PrintHelper.exe");
+        var mono = Type.GetType("Mono.Runtime") is not null;
+        using var process = Process.Start(new ProcessStartInfo(mono ? "mono" : helper,
+            (mono ? "\"" + helper + "\" " : "") + "--test-data-dir \"" + dataDir + "\"") { UseShellExecute = false })!;
+        await Task.Run(() => process.WaitForExit(60_000));
+        return process.ExitCode;
+    }
+
+    private List<HelperStartupEntry> Startup() => JsonSerializer.Deserialize<List<HelperStartupEntry>>(
+        File.ReadAllText(Path.Combine(dataDir, "helper-startup.json")), JsonDefaults.Options)!;
+
+    private static async Task<HelperTrayStatus> ReachableStatusAsync(NamedPipeHelperTrayClient client)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var status = await client.GetStatusAsync();
+            if (status.State != HelperTrayState.Offline || attempt == 120) return status;
+            await Task.Delay(250);
+        }
+    }
+
+    private async Task<NamedPipeClientStream> ConnectAsync()
+    {
+        var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await client.ConnectAsync(2_000);
+        return client;
+    }
+
+    private static Task<JsonElement> HelloAsync(Stream stream, byte[] key) =>
+        ExchangeAsync(stream, "hello", new { capability = Convert.ToBase64String(key) });
+
+    private static async Task<JsonElement> ExchangeAsync(Stream stream, string type, object payload)
+    {
+        await NamedPipeProtocol.WriteFrameAsync(stream, JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            protocolVersion = 1, requestId = Guid.NewGuid().ToString("N"), type, sentAt = DateTimeOffset.UtcNow.ToString("O"), payload
+        }, JsonDefaults.Options));
+        using var document = JsonDocument.Parse((await NamedPipeProtocol.ReadFrameAsync(stream))!);
+        return document.RootElement.Clone();
+    }
+
+    private static bool Ok(JsonElement reply) => reply.GetProperty("ok").GetBoolean();
+
+    private static string? Code(JsonElement reply) => reply.GetProperty("code").GetString();
+
+    private sealed class VisitingBrowser : IHelperUrlLauncher
+    {
+        public void Open(string uri) => new HttpClient().GetAsync(uri).GetAwaiter().GetResult().Dispose();
+    }
+}
