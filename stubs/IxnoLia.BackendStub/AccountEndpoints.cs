@@ -17,6 +17,9 @@ public sealed partial class BackendStub
     /// <summary>How long a pairing code can be approved (settable for the expiry case).</summary>
     public TimeSpan PairingLifetime { get; set; } = TimeSpan.FromMinutes(10);
 
+    /// <summary>How long a live authorization is valid; the Helper refreshes it an hour before it ends.</summary>
+    public TimeSpan AuthorizationLifetime { get; set; } = TimeSpan.FromHours(24);
+
     partial void MapAccount()
     {
         Map("POST", "/ixnolia/helper/v1/pairing/start", StartPairingAsync);
@@ -93,7 +96,7 @@ public sealed partial class BackendStub
             entitlementState = "active",
             authorizationId = Guid.NewGuid().ToString(),
             validatedAt = now,
-            validUntil = now.AddHours(24),
+            validUntil = now + AuthorizationLifetime,
             recommendedRefreshSeconds = 3600,
         });
         return Task.CompletedTask;

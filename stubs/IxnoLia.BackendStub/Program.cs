@@ -1,7 +1,7 @@
 // STAND-IN: a small working replacement for the IxnoLia backend (the real server cannot be had here).
 // It serves, on 127.0.0.1 only, the endpoints the Helper's clients call under ixnolia/helper/v1/,
 // with real in-memory state: pairing, device tokens, live authorization, templates, heartbeat, usage, updates.
-// Start: mono IxnoLia.BackendStub.exe [port] [--pairing-lifetime SECONDS]   (default 5080); point the Helper at it with
+// Start: mono IxnoLia.BackendStub.exe [port] [--pairing-lifetime SECONDS] [--authorization-lifetime SECONDS]   (default 5080); point the Helper at it with
 // IXNOLIA_HELPER_API=http://127.0.0.1:5080/
 using System.Net;
 using System.Text;
@@ -19,6 +19,8 @@ public static class Program
         using var stub = new BackendStub(port);
         var pairingLifetime = Array.IndexOf(args, "--pairing-lifetime");
         if (pairingLifetime > 0) stub.PairingLifetime = TimeSpan.FromSeconds(int.Parse(args[pairingLifetime + 1]));
+        var authorizationLifetime = Array.IndexOf(args, "--authorization-lifetime");
+        if (authorizationLifetime > 0) stub.AuthorizationLifetime = TimeSpan.FromSeconds(int.Parse(args[authorizationLifetime + 1]));
         stub.Start();
         Console.WriteLine($"IxnoLia backend stand-in listening on {stub.BaseAddress}");
         Thread.Sleep(Timeout.Infinite);

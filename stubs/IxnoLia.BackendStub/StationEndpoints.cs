@@ -61,6 +61,7 @@ public sealed partial class BackendStub
             heartbeats.TryGetValue(device.DeviceId, out var prior);
             heartbeats[device.DeviceId] = new StubHeartbeat(body, now, (prior?.Count ?? 0) + 1);
         }
+        Console.WriteLine($"stub: heartbeat from {device.DeviceId}");
         Write(context, 200, new { device_id = device.DeviceId, received_at = now.ToString("O") });
         return Task.CompletedTask;
     }
@@ -87,6 +88,7 @@ public sealed partial class BackendStub
                 usageEvents[device.AccountId + "|" + id] = body;
             }
         }
+        Console.WriteLine($"stub: usage event {id} {(duplicate ? "duplicate" : "recorded")}");
         Write(context, 200, new { usage_event_id = id, status = duplicate ? "duplicate" : "recorded" });
         return Task.CompletedTask;
     }

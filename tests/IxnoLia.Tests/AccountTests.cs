@@ -5,7 +5,7 @@ namespace IxnoLia.Tests;
 
 public sealed class AccountTests : IDisposable
 {
-    private static int nextPort = 5130;
+    private static int nextPort = 5132;
     private readonly string dataDir = Path.Combine(Path.GetTempPath(), "ixnolia-account-" + Guid.NewGuid().ToString("N"));
     private readonly IxnoLia.BackendStub.BackendStub stub = new(Interlocked.Increment(ref nextPort));
 
@@ -60,6 +60,28 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshLoopRenewsTheAuthorizationAnHourBeforeItEnds()
+    {
+        stub.AuthorizationLifetime = TimeSpan.FromHours(2);
+        await Coordinator(new Browser("")).PairAsync();
+        var first = (await States().LoadAsync()).Authorization!;
+        var clock = new Clock();
+        var waits = new List<TimeSpan>();
+        using var stop = new CancellationTokenSource();
+
+        await new HelperAccountCoordinator(Api(), Credentials(), States(), timeProvider: clock, delay: (span, _) =>
+        {
+            waits.Add(span);
+            clock.Now += span;
+            if (waits.Count == 3) stop.Cancel();
+            return Task.CompletedTask;
+        }).RunRefreshLoopAsync(stop.Token);
+
+        Assert.InRange(waits[0], TimeSpan.FromMinutes(59), TimeSpan.FromHours(1));
+        Assert.NotEqual(first.AuthorizationId, (await States().LoadAsync()).Authorization!.AuthorizationId);
+    }
+
+    [Fact]
     public async Task RevokedCredentialEndsTheAuthorization()
     {
         await Coordinator(new Browser("")).PairAsync();
@@ -94,10 +116,12 @@ public sealed class AccountTests : IDisposable
 
     private WindowsUserCredentialStore Credentials() => new(Path.Combine(dataDir, "helper-device-credential.bin"));
 
+    private HelperAccountStateStore States() => new(Path.Combine(dataDir, "helper-account-state.json"));
+
     private HelperAccountCoordinator Coordinator(IHelperUrlLauncher? browser = null) => new(
         Api(),
         Credentials(),
-        new HelperAccountStateStore(Path.Combine(dataDir, "helper-account-state.json")),
+        States(),
         browser,
         delay: (_, cancellationToken) => Task.Delay(50, cancellationToken));
 
@@ -110,5 +134,12 @@ public sealed class AccountTests : IDisposable
             using var http = new HttpClient();
             http.GetStringAsync(uri + visit).GetAwaiter().GetResult();
         }
+    }
+
+    private sealed class Clock : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; } = DateTimeOffset.UtcNow;
+
+        public override DateTimeOffset GetUtcNow() => Now;
     }
 }

@@ -100,9 +100,12 @@ public sealed class ResidentPipeTests : IDisposable
         Assert.True(Ok(await ExchangeAsync(extension, "show_ended",
             new { showSessionId = "session-1", endedAt = DateTimeOffset.UtcNow.ToString("O") })));
 
-        var jobs = (await tray.RecentJobsAsync()).Where(job => job.EventId == "wn-1").ToArray();
+        HelperTrayRecentJob[] jobs;
+        for (var attempt = 0; (jobs = (await tray.RecentJobsAsync()).Where(job => job.EventId == "wn-1").ToArray())
+            .Any(job => job.State != "submitted") && attempt < 120; attempt++)
+            await Task.Delay(250);
         Assert.Equal(new[] { "live", "reprint" }, jobs.Select(job => job.Purpose.Split(':')[0]).OrderBy(purpose => purpose));
-        Assert.All(jobs, job => Assert.Equal(("alice", 7L), (job.BuyerUsername, job.EventNumber ?? 0)));
+        Assert.All(jobs, job => Assert.Equal(("alice", 7L, "submitted"), (job.BuyerUsername, job.EventNumber ?? 0, job.State)));
         var status = await tray.GetStatusAsync();
         Assert.Equal((true, SystemTemplateCatalog.Find("system-basic-2x1-v1")!.DisplayName), (status.ReadyForLiveEvents, status.Template));
         lifetime.Cancel();
@@ -148,8 +151,9 @@ public sealed class ResidentPipeTests : IDisposable
         var mono = Type.GetType("Mono.Runtime") is not null;
         using var process = Process.Start(new ProcessStartInfo(mono ? "mono" : helper,
             (mono ? "\"" + helper + "\" " : "") + "--test-data-dir \"" + dataDir + "\"") { UseShellExecute = false })!;
-        await Task.Run(() => process.WaitForExit(60_000));
-        return process.ExitCode;
+        if (await Task.Run(() => process.WaitForExit(60_000))) return process.ExitCode;
+        process.Kill();
+        return -1;
     }
 
     private List<HelperStartupEntry> Startup() => JsonSerializer.Deserialize<List<HelperStartupEntry>>(

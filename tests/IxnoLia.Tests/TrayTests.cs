@@ -10,7 +10,7 @@ public sealed class TrayTests
     private static readonly HelperTrayStatus ReadyStatus = new(
         HelperTrayState.Ready, "2.0.0", "Signed in", "IxnoLia_Test", "2 x 1", false, true, null);
 
-    [Fact]
+    [Fact(Timeout = 60000)]
     public async Task ExitStopsTheResidentReturnsItsExitCodeAndRestartStartsAgain()
     {
         var directory = DataDirectory();
@@ -43,7 +43,7 @@ public sealed class TrayTests
         Assert.False(host.ResidentTask.IsCompleted);
     }
 
-    [Fact]
+    [Fact(Timeout = 60000)]
     public async Task TrayActionsPrintTestSignInAndGiveSafeDiagnostics()
     {
         var directory = DataDirectory();

@@ -185,15 +185,15 @@ public sealed class HelperUpdateCoordinator(
         await gate.WaitAsync(cancellationToken);
         try
         {
-            if (state.VerificationState != "ready" || state.InstallerPath is null)
-            {
-                if (state.InstallPending) Save(state with { InstallPending = false });
-                return new(false, "update_not_ready");
-            }
             if (await activeProtectedShow(cancellationToken))
             {
                 if (!state.InstallPending) Save(state with { InstallPending = true });
                 return new(true, "update_deferred");
+            }
+            if (state.VerificationState != "ready" || state.InstallerPath is null)
+            {
+                if (state.InstallPending) Save(state with { InstallPending = false });
+                return new(false, "update_not_ready");
             }
             try
             {

@@ -367,7 +367,7 @@ internal sealed class HelperTrayApplicationContext : ApplicationContext
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+            new ShellHelperUrlLauncher().Open(url);
         }
         catch (Exception exception) when (
             exception is InvalidOperationException or System.ComponentModel.Win32Exception)

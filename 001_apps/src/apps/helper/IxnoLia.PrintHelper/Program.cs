@@ -53,7 +53,10 @@ internal static class Program
         string? path = Environment.ProcessPath;
         if (!string.IsNullOrWhiteSpace(path))
         {
-            Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+            // Under Mono the process is the runtime, which is given this program to run again.
+            Process.Start(OperatingSystem.IsWindows()
+                ? new ProcessStartInfo { FileName = path, UseShellExecute = true }
+                : new ProcessStartInfo(path, "\"" + typeof(Program).Assembly.Location + "\""));
         }
         return Task.CompletedTask;
     }

@@ -104,11 +104,12 @@ public sealed class HelperTrayDiagnostics
         "Live printing enabled: " + status.LivePrintingEnabled,
         "Ready for live events: " + status.ReadyForLiveEvents,
         "Protected show active: " + status.ActiveProtectedShow,
-        "Label sync: " + status.LabelSyncState + (status.LabelSyncErrorCode is null ? "" : " (" + status.LabelSyncErrorCode + ")"),
-        "Label sync failure: " + (status.LabelSyncValidationCode ?? status.LabelSyncFailedRole ?? "none"),
-        "Helper update: " + status.HelperUpdateState + (status.HelperUpdateVersion is null ? "" : " " + status.HelperUpdateVersion)
-            + (status.HelperUpdateErrorCode is null ? "" : " (" + status.HelperUpdateErrorCode + ")"),
+        "Label sync: " + status.LabelSyncState + Detail(status.LabelSyncFailedRole, status.LabelSyncValidationCode ?? status.LabelSyncErrorCode),
+        "Helper update: " + status.HelperUpdateState + Detail(status.HelperUpdateVersion, status.HelperUpdateErrorCode),
         "OS: " + Environment.OSVersion.VersionString));
 
     public override string ToString() => text;
+
+    private static string Detail(params string?[] values) =>
+        values.Any(value => value is not null) ? " (" + string.Join(", ", values.Where(value => value is not null)) + ")" : "";
 }
