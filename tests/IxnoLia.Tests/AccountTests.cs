@@ -42,7 +42,7 @@ public sealed class AccountTests : IDisposable
     [InlineData(null, "pairing_expired")]
     public async Task PairingTheUserDoesNotApproveFails(string? browserVisit, string code)
     {
-        stub.PairingLifetime = TimeSpan.FromMilliseconds(500);
+        if (browserVisit is null) stub.PairingLifetime = TimeSpan.FromMilliseconds(500);
 
         Assert.Equal(new HelperAccountResult(false, code), await Coordinator(new Browser(browserVisit)).PairAsync());
         Assert.False(Credentials().Exists);

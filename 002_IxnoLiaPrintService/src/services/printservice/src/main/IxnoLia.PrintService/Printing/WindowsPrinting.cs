@@ -11,7 +11,20 @@ public sealed class WinSpoolPrinterProvider : IWindowsPrinterProvider
 {
     private static readonly string[] DocumentWriters = { "Microsoft Print to PDF", "Microsoft XPS Document Writer", "Fax", "OneNote" };
 
+    /// <summary>Mono's CUPS printing services are not thread-safe; every printer query and print holds this.</summary>
+    internal static readonly object Gate = new();
+
     public PrinterDiscovery Discover()
+    {
+        lock (Gate) return DiscoverLocked();
+    }
+
+    public PrinterProbe Probe(string queueName)
+    {
+        lock (Gate) return ProbeLocked(queueName);
+    }
+
+    private PrinterDiscovery DiscoverLocked()
     {
         var accepted = new List<PrinterProbe>();
         var rejected = new List<PrinterRejection>();
@@ -20,12 +33,12 @@ public sealed class WinSpoolPrinterProvider : IWindowsPrinterProvider
             if (DocumentWriters.Any(name => queueName.StartsWith(name, StringComparison.OrdinalIgnoreCase)))
                 rejected.Add(new(queueName, "document_writer"));
             else
-                accepted.Add(Probe(queueName));
+                accepted.Add(ProbeLocked(queueName));
         }
         return new(accepted, rejected);
     }
 
-    public PrinterProbe Probe(string queueName)
+    private static PrinterProbe ProbeLocked(string queueName)
     {
         var settings = new PrinterSettings { PrinterName = queueName };
         if (!PrinterSettings.InstalledPrinters.Cast<string>().Contains(queueName, StringComparer.Ordinal))
@@ -69,6 +82,11 @@ public sealed class WindowsPrinterResolver(LocalPrintConfiguration configuration
 public sealed class WindowsPrintSpooler : IPrintSpooler
 {
     public ValueTask<SpoolResult> SubmitAsync(RenderArtifact artifact, PrinterSnapshot printer, string jobId, CancellationToken cancellationToken)
+    {
+        lock (WinSpoolPrinterProvider.Gate) return Submit(artifact, printer, jobId, cancellationToken);
+    }
+
+    private static ValueTask<SpoolResult> Submit(RenderArtifact artifact, PrinterSnapshot printer, string jobId, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         using var stream = new MemoryStream(artifact.Bytes, writable: false);
