@@ -93,7 +93,7 @@ public sealed class HelperUpdateHttpSource(HttpClient api, HttpClient download)
 
 public sealed class Ed25519ManifestSignatureVerifier
 {
-    // IxnoLia's update-signing public key; its private half never leaves the release signing service.
+    // The product's update-signing public key. No private half of it is in this tree; tests give the verifier their own key.
     private const string TrustedPublicKey = "2146376c1f5ac1fb4c0d87a24ac11f8f890d1e30b2869fe1a4737a82bf889f5d";
     private readonly Ed25519PublicKeyParameters publicKey;
 
