@@ -1,7 +1,4 @@
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
 namespace IxnoLia.PrintService;
@@ -18,40 +15,18 @@ public sealed record UsageOutboxEvent(
 
 public sealed class UsageAccountingApiClient(HttpClient httpClient)
 {
-    private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
-
     /// <summary>Null when the backend holds the event (new or already recorded), otherwise a safe failure code.</summary>
-    public async Task<string?> SendAsync(string credential, UsageOutboxEvent usage, CancellationToken cancellationToken)
-    {
-        try
+    public Task<string?> SendAsync(string credential, UsageOutboxEvent usage, CancellationToken cancellationToken) =>
+        HelperBackendPost.SendAsync(httpClient, "ixnolia/helper/v1/usage-events", credential, new
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "ixnolia/helper/v1/usage-events");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential);
-            request.Content = JsonContent.Create(new
-            {
-                usage_event_id = usage.UsageEventId,
-                event_id = usage.EventId,
-                operation_id = usage.OperationId,
-                source = usage.Source,
-                print_type = usage.PrintType,
-                printed_at = usage.PrintedAt,
-                quantity = usage.Quantity
-            }, options: WebJson);
-            using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            return response.IsSuccessStatusCode ? null : response.StatusCode switch
-            {
-                System.Net.HttpStatusCode.Unauthorized => "helper_credential_invalid",
-                System.Net.HttpStatusCode.Forbidden => "entitlement_denied",
-                (System.Net.HttpStatusCode)429 => "rate_limited",
-                System.Net.HttpStatusCode.BadRequest => "usage_event_rejected",
-                _ => "usage_backend_unavailable"
-            };
-        }
-        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
-        {
-            return "usage_backend_offline";
-        }
-    }
+            usage_event_id = usage.UsageEventId,
+            event_id = usage.EventId,
+            operation_id = usage.OperationId,
+            source = usage.Source,
+            print_type = usage.PrintType,
+            printed_at = usage.PrintedAt,
+            quantity = usage.Quantity
+        }, "usage_event_rejected", "usage_backend_unavailable", "usage_backend_offline", cancellationToken);
 }
 
 public sealed class UsageAccountingCoordinator(
