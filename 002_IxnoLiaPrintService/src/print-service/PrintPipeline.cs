@@ -19,8 +19,6 @@ public sealed class PrintPipeline
     private readonly string _modeLabel;
     private readonly bool _allowLiveEvents;
     private readonly ShowTemplateRuntimeSlot? _templateRuntimeSlot;
-    private int _requests;
-    private int _running;
 
     public PrintPipeline(JobStore store, ITemplateResolver resolver, ILabelRenderer renderer, IPrinterResolver printerResolver,
         IPrintSpooler spooler, string modeLabel, bool allowLiveEvents, ShowTemplateRuntimeSlot? templateRuntimeSlot)
@@ -84,32 +82,22 @@ public sealed class PrintPipeline
     private static string Reason(Exception exception, string fallback) =>
         Code(exception) ?? (exception is InvalidOperationException ? exception.Message : fallback);
 
-    private void Kick()
-    {
-        Interlocked.Increment(ref _requests);
-        if (Interlocked.CompareExchange(ref _running, 1, 0) == 0) _ = Task.Run(DrainAsync);
-    }
+    private void Kick() => _ = Task.Run(DrainAsync);
 
     private async Task DrainAsync()
     {
         var worker = Workers.GetValue(_store, _ => new SemaphoreSlim(1, 1));
-        do
+        await worker.WaitAsync();
+        try
         {
-            Interlocked.Exchange(ref _requests, 0);
-            await worker.WaitAsync();
-            try
-            {
-                while (await _store.NextQueuedAsync(_modeLabel) is { } job)
-                    await WorkAsync(job);
-            }
-            catch (Exception exception)
-            {
-                NamedPipeService.Log("print_worker_stopped", new { mode = _modeLabel, error = exception.GetType().Name, exception.Message });
-            }
-            finally { worker.Release(); }
-            Interlocked.Exchange(ref _running, 0);
+            while (await _store.NextQueuedAsync(_modeLabel) is { } job)
+                await WorkAsync(job);
         }
-        while (Volatile.Read(ref _requests) > 0 && Interlocked.CompareExchange(ref _running, 1, 0) == 0);
+        catch (Exception exception)
+        {
+            NamedPipeService.Log("print_worker_stopped", new { mode = _modeLabel, error = exception.GetType().Name, exception.Message });
+        }
+        finally { worker.Release(); }
     }
 
     private async Task WorkAsync(JobRecord job)
