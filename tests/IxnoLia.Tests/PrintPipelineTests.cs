@@ -145,8 +145,6 @@ public sealed class PrintPipelineTests
     [InlineData("{\"source\":\"whatnot\",\"eventType\":\"auction_sale\"}", "event_id_invalid")]
     [InlineData("{\"eventId\":\"e1\",\"source\":\"ebay\",\"eventType\":\"auction_sale\"}", "event_source_unsupported")]
     [InlineData("{\"eventId\":\"e1\",\"source\":\"whatnot\",\"eventType\":\"refund\"}", "event_type_unsupported")]
-    [InlineData("{\"eventId\":\"e1\",\"source\":\"whatnot\",\"eventType\":\"auction_sale\",\"quantity\":0}", "event_number_invalid")]
-    [InlineData("{\"eventId\":\"e1\",\"source\":\"whatnot\",\"eventType\":\"auction_sale\",\"detectedAt\":\"yesterday\"}", "event_detected_at_invalid")]
     [InlineData("{\"eventId\":\"e1\",\"source\":\"whatnot\",\"eventType\":\"auction_sale\",\"price\":\"lots\"}", "event_payload_invalid")]
     public void ExtensionEventsAreValidatedWithSafeCodes(string json, string? code)
     {

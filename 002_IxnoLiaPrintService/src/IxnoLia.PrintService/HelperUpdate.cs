@@ -93,7 +93,8 @@ public sealed class HelperUpdateHttpSource(HttpClient api, HttpClient download)
 
 public sealed class Ed25519ManifestSignatureVerifier
 {
-    // The product's update-signing public key. No private half of it is in this tree; tests give the verifier their own key.
+    // A placeholder, made for this tree, for the release public key that the product ships with; its private half is not in this tree.
+    // Updates signed with any other key, the backend stand-in's included, are refused. Tests give the verifier their own key.
     private const string TrustedPublicKey = "2146376c1f5ac1fb4c0d87a24ac11f8f890d1e30b2869fe1a4737a82bf889f5d";
     private readonly Ed25519PublicKeyParameters publicKey;
 

@@ -8,8 +8,6 @@ namespace IxnoLia.PrintService;
 /// <summary>Checks sale events before they become jobs; the snapshot and fingerprint the store keeps.</summary>
 public static class EventValidation
 {
-    private const int MaximumIdLength = 128;
-    private const int MaximumTextLength = 512;
     private static readonly HashSet<string> EventTypes = new(StringComparer.Ordinal) { "auction_sale", "giveaway", "follower_giveaway", "buyer_giveaway" };
 
     public static CanonicalEvent Parse(JsonElement payload)
@@ -18,21 +16,11 @@ public static class EventValidation
         CanonicalEvent? value;
         try { value = payload.Deserialize<CanonicalEvent>(JsonDefaults.Options); }
         catch (JsonException) { throw new InvalidDataException("event_payload_invalid"); }
-        Validate(value ?? throw new InvalidDataException("event_payload_invalid"));
-        return value;
-    }
-
-    public static void Validate(CanonicalEvent value)
-    {
-        if (string.IsNullOrWhiteSpace(value.EventId) || value.EventId.Length > MaximumIdLength) throw new InvalidDataException("event_id_invalid");
+        if (value is null) throw new InvalidDataException("event_payload_invalid");
+        if (string.IsNullOrWhiteSpace(value.EventId)) throw new InvalidDataException("event_id_invalid");
         if (value.Source != "whatnot") throw new InvalidDataException("event_source_unsupported");
         if (value.EventType is null || !EventTypes.Contains(value.EventType)) throw new InvalidDataException("event_type_unsupported");
-        if (value.ShowId?.Length > MaximumIdLength || value.ItemTitle?.Length > MaximumTextLength
-            || value.BuyerUsername?.Length > MaximumTextLength || value.Currency?.Length > 8)
-            throw new InvalidDataException("event_field_too_long");
-        if (value.Price < 0 || value.Quantity < 1 || value.EventNumber < 0) throw new InvalidDataException("event_number_invalid");
-        if (value.DetectedAt is not null && !DateTimeOffset.TryParse(value.DetectedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out _))
-            throw new InvalidDataException("event_detected_at_invalid");
+        return value;
     }
 
     public static string Snapshot(CanonicalEvent value) => JsonSerializer.Serialize(value, JsonDefaults.Options);

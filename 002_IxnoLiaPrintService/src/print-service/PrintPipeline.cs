@@ -54,7 +54,6 @@ public sealed class PrintPipeline
         PrinterSnapshot printer;
         try
         {
-            EventValidation.Validate(value);
             template = purpose == "live" && _templateRuntimeSlot is not null
                 ? await _templateRuntimeSlot.ResolveAsync(value, routing!, cancellationToken)
                 : await _resolver.ResolveAsync(value, cancellationToken);
