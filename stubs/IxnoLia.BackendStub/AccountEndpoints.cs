@@ -1,6 +1,7 @@
 // STAND-IN (part of the backend stand-in): device-code pairing, live authorization and device revoke.
 // Visiting a pairing's verification URL is the user approving it in the browser (?decision=deny denies).
-// All approved pairings join one demo account per stub run.
+// All approved pairings join one demo account per stub run. That account is unpaid: live authorization answers
+// 403 entitlement_denied until a test's own in-process call sets Entitled (no start option, variable or endpoint does).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,6 +14,9 @@ public sealed partial class BackendStub
     private readonly Dictionary<string, StubPairing> pairings = new(StringComparer.Ordinal);
 
     public string AccountId { get; } = "acct_" + Token(6);
+
+    /// <summary>Whether the account's plan allows live printing; false (unpaid) unless a test sets it.</summary>
+    public bool Entitled { get; set; }
 
     /// <summary>How long a pairing code can be approved (settable for the expiry case).</summary>
     public TimeSpan PairingLifetime { get; set; } = TimeSpan.FromMinutes(10);
@@ -89,6 +93,11 @@ public sealed partial class BackendStub
     private Task AuthorizeAsync(HttpListenerContext context, Match match)
     {
         if (Authenticate(context) is not { } device) return Task.CompletedTask;
+        if (!Entitled)
+        {
+            Write(context, 403, new { code = "entitlement_denied", entitlementState = "inactive" });
+            return Task.CompletedTask;
+        }
         var now = DateTimeOffset.UtcNow;
         Write(context, 200, new
         {

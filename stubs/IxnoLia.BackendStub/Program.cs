@@ -1,6 +1,7 @@
 // STAND-IN: a small working replacement for the IxnoLia backend (the real server cannot be had here).
 // It serves, on 127.0.0.1 only, the endpoints the Helper's clients call under ixnolia/helper/v1/,
 // with real in-memory state: pairing, device tokens, live authorization, templates, heartbeat, usage, updates.
+// The account it pairs is unpaid: live authorization is refused (403 entitlement_denied) unless a test's own call entitles it.
 // Start: mono IxnoLia.BackendStub.exe [port] [--pairing-lifetime SECONDS] [--authorization-lifetime SECONDS]   (default 5080); point the Helper at it with
 // IXNOLIA_HELPER_API=http://127.0.0.1:5080/
 using System.Net;

@@ -5,14 +5,13 @@ namespace IxnoLia.Tests;
 
 public sealed class AccountTests : IDisposable
 {
-    private static int nextPort = 5132;
     private readonly string dataDir = Path.Combine(Path.GetTempPath(), "ixnolia-account-" + Guid.NewGuid().ToString("N"));
-    private readonly IxnoLia.BackendStub.BackendStub stub = new(Interlocked.Increment(ref nextPort));
+    private readonly IxnoLia.BackendStub.BackendStub stub = TestSupport.StartStub();
 
     public AccountTests()
     {
         Directory.CreateDirectory(dataDir);
-        stub.Start();
+        stub.Entitled = true;
     }
 
     public void Dispose()
@@ -24,7 +23,7 @@ public sealed class AccountTests : IDisposable
     [Fact]
     public async Task SignInStoresTheDeviceCredentialAndSignOutRevokesIt()
     {
-        var pairer = new ExistingHelperAccountPairer(Coordinator(new Browser("")));
+        var pairer = new ExistingHelperAccountPairer(Coordinator());
 
         Assert.Equal(new HelperAccountResult(true, "paired"), (await pairer.PairAsync()) with { Authorization = null });
         var status = await Coordinator().StatusAsync();
@@ -44,14 +43,14 @@ public sealed class AccountTests : IDisposable
     {
         if (browserVisit is null) stub.PairingLifetime = TimeSpan.FromMilliseconds(500);
 
-        Assert.Equal(new HelperAccountResult(false, code), await Coordinator(new Browser(browserVisit)).PairAsync());
+        Assert.Equal(new HelperAccountResult(false, code), await Coordinator(new TestSupport.Browser(browserVisit)).PairAsync());
         Assert.False(Credentials().Exists);
     }
 
     [Fact]
     public async Task StartupAuthorizesFromTheStoredCredentialAndStaysAuthorizedOfflineWithinValidity()
     {
-        await Coordinator(new Browser("")).PairAsync();
+        await Coordinator().PairAsync();
 
         Assert.Equal((true, "authorized"), Result(await Coordinator().StartupAsync()));
         stub.Dispose();
@@ -63,13 +62,13 @@ public sealed class AccountTests : IDisposable
     public async Task RefreshLoopRenewsTheAuthorizationAnHourBeforeItEnds()
     {
         stub.AuthorizationLifetime = TimeSpan.FromHours(2);
-        await Coordinator(new Browser("")).PairAsync();
+        await Coordinator().PairAsync();
         var first = (await States().LoadAsync()).Authorization!;
         var clock = new Clock();
         var waits = new List<TimeSpan>();
         using var stop = new CancellationTokenSource();
 
-        await new HelperAccountCoordinator(Api(), Credentials(), States(), timeProvider: clock, delay: (span, _) =>
+        await TestSupport.Account(stub, dataDir, clock: clock, delay: (span, _) =>
         {
             waits.Add(span);
             clock.Now += span;
@@ -84,7 +83,7 @@ public sealed class AccountTests : IDisposable
     [Fact]
     public async Task RevokedCredentialEndsTheAuthorization()
     {
-        await Coordinator(new Browser("")).PairAsync();
+        await Coordinator().PairAsync();
         await Api().RevokeAsync((await Credentials().LoadAsync(default))!, default);
 
         Assert.Equal((false, "helper_credential_invalid"), Result(await Coordinator().StartupAsync()));
@@ -95,7 +94,7 @@ public sealed class AccountTests : IDisposable
     [Fact]
     public async Task UnpairDuringAShowIsDeferredUntilTheShowEnds()
     {
-        var account = Coordinator(new Browser(""));
+        var account = Coordinator();
         await account.PairAsync();
 
         Assert.Equal((true, "authorized"), Result(await account.BeginShowAsync("session-1", "show-1", DateTimeOffset.UtcNow)));
@@ -114,27 +113,11 @@ public sealed class AccountTests : IDisposable
 
     private HelperAccountApiClient Api() => new(new HttpClient { BaseAddress = stub.BaseAddress });
 
-    private WindowsUserCredentialStore Credentials() => new(Path.Combine(dataDir, "helper-device-credential.bin"));
+    private WindowsUserCredentialStore Credentials() => TestSupport.Credentials(dataDir);
 
     private HelperAccountStateStore States() => new(Path.Combine(dataDir, "helper-account-state.json"));
 
-    private HelperAccountCoordinator Coordinator(IHelperUrlLauncher? browser = null) => new(
-        Api(),
-        Credentials(),
-        States(),
-        browser,
-        delay: (_, cancellationToken) => Task.Delay(50, cancellationToken));
-
-    /// <summary>The user in the browser: visits the verification URL (with an optional suffix), or, with null, never does.</summary>
-    private sealed class Browser(string? visit) : IHelperUrlLauncher
-    {
-        public void Open(string uri)
-        {
-            if (visit is null) return;
-            using var http = new HttpClient();
-            http.GetStringAsync(uri + visit).GetAwaiter().GetResult();
-        }
-    }
+    private HelperAccountCoordinator Coordinator(IHelperUrlLauncher? browser = null) => TestSupport.Account(stub, dataDir, browser);
 
     private sealed class Clock : TimeProvider
     {

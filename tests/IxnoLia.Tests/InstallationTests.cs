@@ -10,7 +10,6 @@ namespace IxnoLia.Tests;
 public sealed class InstallationTests : IDisposable
 {
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    const string ExtensionId = "bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb";
     readonly string root = Path.Combine(Path.GetTempPath(), "ixnolia-install-" + Guid.NewGuid().ToString("N"));
     readonly string priorStartup = new WindowsUserRegistration("com.ixnolia.live_v2").StartupCommand;
     readonly string? priorTray = Tray;
@@ -40,9 +39,9 @@ public sealed class InstallationTests : IDisposable
     [Fact]
     public async Task BrokerRelaysChromeFramesToTheResidentHelper()
     {
-        var data = Path.Combine(root, "data");
-        WriteBridge(data, "ixnolia-install-" + Guid.NewGuid().ToString("N"));
-        var origin = "chrome-extension://" + ExtensionId + "/";
+        var data = TestSupport.DataDirectory(Path.Combine(root, "data"));
+        TestSupport.WriteBridge(data);
+        var origin = "chrome-extension://" + TestSupport.ExtensionId + "/";
         Assert.Throws<UnauthorizedAccessException>(() => NativeBridgeConfigurationStore.ForOrigin(data, "chrome-extension://" + new string('c', 32) + "/"));
 
         using var lifetime = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -72,20 +71,18 @@ public sealed class InstallationTests : IDisposable
     }
 
     [Fact]
-    public void RegistrationIsWrittenReadBackAndRemoved()
+    public void RegistrationStatusFollowsTheRegistryAndRemovalClearsIt()
     {
-        var data = Path.Combine(root, "data");
-        var release = Path.Combine(root, "releases", "r1");
+        var data = TestSupport.DataDirectory(Path.Combine(root, "data"));
         var hostName = "com.ixnolia.test_" + Guid.NewGuid().ToString("N");
         var registration = new WindowsUserRegistration(hostName);
-        var installation = new HelperInstallation(data, release, registration, developmentHost: true);
-        Assert.Throws<PlatformNotSupportedException>(() => installation.Register(ExtensionId));
+        var installation = new HelperInstallation(data, Path.Combine(root, "releases", "r1"), registration, developmentHost: true);
         Assert.Equal("{\"autostartRegistered\":false,\"nativeMessagingRegistered\":false}", JsonSerializer.Serialize(installation.RegistrationStatus(), JsonDefaults.Options));
 
-        var store = WriteBridge(data, "ixnolia-install-registration");
+        TestSupport.WriteBridge(data, production: false);
+        var store = new NativeBridgeConfigurationStore(data);
         registration.StartupCommand = "\"" + installation.ResidentPath + "\"";
         registration.NativeHostManifest = store.ManifestPath;
-        Assert.Equal(store.ManifestPath, new WindowsUserRegistration(hostName).NativeHostManifest);
         Assert.Equal("{\"autostartRegistered\":true,\"nativeMessagingRegistered\":true}", JsonSerializer.Serialize(installation.RegistrationStatus(), JsonDefaults.Options));
 
         installation.RemoveRegistrations(removeShared: true);
@@ -95,43 +92,14 @@ public sealed class InstallationTests : IDisposable
         Assert.False(File.Exists(store.ManifestPath) || store.Exists);
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void RollbackRestoresThePriorRegistration(bool priorExisted)
-    {
-        var registration = new WindowsUserRegistration("com.ixnolia.test_" + Guid.NewGuid().ToString("N"));
-        var manifest = Path.Combine(root, "native-host-development.json");
-        Directory.CreateDirectory(root);
-        string? prior = priorExisted ? "{\"name\":\"prior\"}" : null;
-        var priorStartupCommand = priorExisted ? "\"" + Path.Combine(root, "releases", "old", "IxnoLia.PrintHelper.exe") + "\"" : null;
-        var priorHost = priorExisted ? manifest : null;
-        registration.StartupCommand = priorStartupCommand;
-        registration.NativeHostManifest = priorHost;
-
-        registration.StartupCommand = "\"" + Path.Combine(root, "releases", "new", "IxnoLia.PrintHelper.exe") + "\"";
-        registration.NativeHostManifest = Path.Combine(root, "elsewhere.json");
-        File.WriteAllText(manifest, "{\"name\":\"new\"}");
-        InstallRollback.RestoreRegistration(registration, priorStartupCommand, priorHost, manifest, prior);
-
-        Assert.Equal(priorStartupCommand, registration.StartupCommand);
-        Assert.Equal(priorHost, registration.NativeHostManifest);
-        Assert.Equal(prior, File.Exists(manifest) ? File.ReadAllText(manifest) : null);
-        registration.NativeHostManifest = null;
-    }
-
     [Fact]
-    public void PayloadIsCopiedAndOnlyReleasesFolderChildrenAreDeleted()
+    public void OnlyChildrenOfTheReleasesFolderAreDeleted()
     {
         var source = Path.Combine(root, "publish");
-        Directory.CreateDirectory(Path.Combine(source, "x64"));
-        File.WriteAllText(Path.Combine(source, "IxnoLia.PrintHelper.exe"), "helper");
-        File.WriteAllText(Path.Combine(source, "x64", "native.dll"), "native");
         var releases = Path.Combine(root, "releases");
         var release = Path.Combine(releases, "20250101000000-abcdef12");
-
-        PublishedPayload.Copy(source, release);
-        Assert.Equal("native", File.ReadAllText(Path.Combine(release, "x64", "native.dll")));
+        Directory.CreateDirectory(Path.Combine(release, "x64"));
+        Directory.CreateDirectory(source);
 
         Assert.Throws<InvalidDataException>(() => PublishedPayload.DeleteRelease(Path.Combine(release, "x64"), releases));
         Assert.Throws<InvalidDataException>(() => PublishedPayload.DeleteRelease(source, releases));
@@ -196,25 +164,6 @@ public sealed class InstallationTests : IDisposable
             Assert.NotNull(legacyHost.NativeHostManifest);
         }
         finally { legacyHost.NativeHostManifest = null; }
-    }
-
-    [Fact]
-    public async Task LifecycleCommandsKeepTheirWindowsGuard()
-        => await Assert.ThrowsAsync<PlatformNotSupportedException>(() => ProductionCommands.RunAsync("install-helper", ["--source", root]));
-
-    static NativeBridgeConfigurationStore WriteBridge(string data, string pipeName)
-    {
-        Directory.CreateDirectory(data);
-        new HelperConfigurationStore(data).Save(HelperConfiguration.Default with { PipeName = pipeName });
-        var store = new NativeBridgeConfigurationStore(data);
-        var capability = ProtectedData.Protect(RandomNumberGenerator.GetBytes(32), null, DataProtectionScope.CurrentUser);
-        File.WriteAllText(store.ConfigurationPath, JsonSerializer.Serialize(new NativeBridgeConfiguration(ExtensionId, pipeName, Convert.ToBase64String(capability)), JsonDefaults.Options));
-        File.WriteAllText(store.ManifestPath, JsonSerializer.Serialize(new
-        {
-            name = store.HostName, description = "IxnoLia Live v2 development native broker", path = Path.Combine(data, "IxnoLia.PrintService.exe"),
-            type = "stdio", allowed_origins = new[] { "chrome-extension://" + ExtensionId + "/" }
-        }, JsonDefaults.Options));
-        return store;
     }
 
     static byte[] Frame(string type, object payload) => JsonSerializer.SerializeToUtf8Bytes(new

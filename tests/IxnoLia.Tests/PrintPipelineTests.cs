@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Security.Cryptography;
 using System.Text.Json;
 using IxnoLia.PrintService;
 using Xunit;
@@ -8,39 +7,12 @@ namespace IxnoLia.Tests;
 
 public sealed class PrintPipelineTests
 {
-    private static readonly string PdfDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
     private static readonly PrintGeometry TwoByOne = new(50.8m, 25.4m, 203, false);
-
-    [Fact]
-    public async Task SetupTestPrintReachesTheQueueAndThenEnablesLivePrinting()
-    {
-        var data = DataDirectory();
-        WriteBridge(data);
-        using var lifetime = new CancellationTokenSource(TimeSpan.FromSeconds(120));
-        var resident = ResidentHelper.RunAsync(data, lifetime.Token);
-        var client = new NamedPipeHelperTrayClient(data);
-        await UntilAsync(async () => (await client.GetStatusAsync()).State != HelperTrayState.Offline);
-
-        Assert.Equal("printer_unavailable", (await client.ConfigurePrinterAsync("IxnoLia_Missing", TwoByOne)).Code);
-        Assert.True((await client.ConfigurePrinterAsync("IxnoLia_Test", TwoByOne)).Ok);
-        Assert.True((await client.ConfigureTemplateAsync("system-basic-2x1-v1")).Ok);
-        var pdfs = PdfCount();
-        var test = await client.PrintTestAsync();
-        Assert.True(test.Ok, test.Code);
-        await UntilAsync(async () => (await client.RecentJobsAsync()).Single().State == "submitted");
-        await UntilAsync(() => Task.FromResult(PdfCount() > pdfs));
-        Assert.False((await client.GetStatusAsync()).LivePrintingEnabled);
-
-        Assert.True((await client.EnableLivePrintingAsync(test.JobId)).Ok);
-        Assert.True((await client.GetStatusAsync()).LivePrintingEnabled);
-        lifetime.Cancel();
-        Assert.Equal(0, await resident);
-    }
 
     [Fact]
     public async Task LiveSaleIsPrintedOnceAndRepeatsAreAnsweredNotPrinted()
     {
-        var data = DataDirectory();
+        var data = TestSupport.DataDirectory();
         var store = await StoreAsync(Path.Combine(data, "print-service.db"));
         var printer = new LocalPrintConfiguration("IxnoLia_Test", "queue-test", null, null, TwoByOne);
         var resolver = new SystemTemplateResolver(TwoByOne, "system-basic-2x1-v1");
@@ -94,7 +66,7 @@ public sealed class PrintPipelineTests
     [Fact]
     public async Task ATemplateForOtherStockIsRefused()
     {
-        var store = await StoreAsync(Path.Combine(DataDirectory(), "print-service.db"));
+        var store = await StoreAsync(Path.Combine(TestSupport.DataDirectory(), "print-service.db"));
         var development = new DeterministicDevelopmentAdapter();
         var result = await new PrintPipeline(store, new SystemTemplateResolver(new PrintGeometry(50.8m, 50.8m, 203, false), "system-basic-2x1-v1"),
             development, development, development, "physical", false, null).IngestAsync(SyntheticEvents.ByName("test-print"), "test", CancellationToken.None);
@@ -106,7 +78,7 @@ public sealed class PrintPipelineTests
     [Fact]
     public async Task RestartRequeuesUnsubmittedJobsAndLeavesInterruptedSubmissionsUnknown()
     {
-        var path = Path.Combine(DataDirectory(), "print-service.db");
+        var path = Path.Combine(TestSupport.DataDirectory(), "print-service.db");
         var before = await StoreAsync(path);
         var template = new TemplateSnapshot("dev-auction_sale", "1", "dev-template-checksum-v1");
         var printer = new PrinterSnapshot("development-printer", "IxnoLia Development Sink");
@@ -130,7 +102,7 @@ public sealed class PrintPipelineTests
     [Fact]
     public async Task RenderFailuresAreRetriedABoundedNumberOfTimes()
     {
-        var store = await StoreAsync(Path.Combine(DataDirectory(), "print-service.db"));
+        var store = await StoreAsync(Path.Combine(TestSupport.DataDirectory(), "print-service.db"));
         var failing = new DeterministicDevelopmentAdapter { FailRender = true };
         var result = await new PrintPipeline(store, failing, failing, failing, failing, "unconfigured", false, null)
             .IngestAsync(Sale(), "test", CancellationToken.None);
@@ -180,24 +152,5 @@ public sealed class PrintPipelineTests
             await Task.Delay(100);
         }
         Assert.Fail("condition_not_reached");
-    }
-
-    private static int PdfCount() => Directory.Exists(PdfDirectory) ? Directory.GetFiles(PdfDirectory, "*.pdf").Length : 0;
-
-    private static string DataDirectory()
-    {
-        var directory = Path.Combine(Path.GetTempPath(), "ixnolia-pipeline-" + Guid.NewGuid().ToString("N"));
-        new HelperConfigurationStore(directory).Save(
-            HelperConfiguration.Default with { PipeName = "IxnoLia.Pipeline.Test." + Guid.NewGuid().ToString("N") });
-        return directory;
-    }
-
-    // What the installer writes: the bridge configuration with its protected capability.
-    private static void WriteBridge(string directory)
-    {
-        var store = NativeBridgeConfigurationStore.ForResident(directory);
-        var capability = ProtectedData.Protect(RandomNumberGenerator.GetBytes(32), null, DataProtectionScope.CurrentUser);
-        File.WriteAllText(store.ConfigurationPath, JsonSerializer.Serialize(new NativeBridgeConfiguration(
-            new string('b', 32), new HelperConfigurationStore(directory).Load().PipeName, Convert.ToBase64String(capability)), JsonDefaults.Options));
     }
 }

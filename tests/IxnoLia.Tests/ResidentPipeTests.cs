@@ -10,26 +10,17 @@ namespace IxnoLia.Tests;
 
 public sealed class ResidentPipeTests : IDisposable
 {
-    private const string ExtensionId = "bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb";
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "ixnolia-pipe-" + Guid.NewGuid().ToString("N"));
-    private readonly string pipeName = "ixnolia-pipe-" + Guid.NewGuid().ToString("N");
-    private readonly byte[] capability = RandomNumberGenerator.GetBytes(32);
+    private static readonly string PdfDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+    private readonly string dataDir = TestSupport.DataDirectory();
+    private readonly byte[] capability;
+    private Process? helper;
 
-    public ResidentPipeTests()
-    {
-        new HelperConfigurationStore(dataDir).Save(HelperConfiguration.Default with { PipeName = pipeName });
-        var bridge = new NativeBridgeConfigurationStore(dataDir, production: true);
-        File.WriteAllText(bridge.ConfigurationPath, JsonSerializer.Serialize(new NativeBridgeConfiguration(ExtensionId, pipeName,
-            Convert.ToBase64String(ProtectedData.Protect(capability, null, DataProtectionScope.CurrentUser))), JsonDefaults.Options));
-        File.WriteAllText(bridge.ManifestPath, JsonSerializer.Serialize(new
-        {
-            name = bridge.HostName, path = "IxnoLia.PrintService.exe", type = "stdio",
-            allowed_origins = new[] { "chrome-extension://" + ExtensionId + "/" }
-        }));
-    }
+    public ResidentPipeTests() => capability = TestSupport.WriteBridge(dataDir);
 
     public void Dispose()
     {
+        if (helper is { HasExited: false }) helper.Kill();
+        helper?.WaitForExit();
         // The print worker may still be finishing the last job when the resident has stopped.
         for (var attempt = 0; Directory.Exists(dataDir); attempt++)
         {
@@ -43,7 +34,7 @@ public sealed class ResidentPipeTests : IDisposable
     {
         using var lifetime = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         var resident = ResidentHelper.RunAsync(dataDir, lifetime.Token);
-        var status = await ReachableStatusAsync(new NamedPipeHelperTrayClient(dataDir));
+        var status = await TestSupport.ReachableStatusAsync(new NamedPipeHelperTrayClient(dataDir));
         Assert.Equal((true, false, "2.0.0"), (status.HelperAuthorized, status.PrinterConfigured, status.Version));
 
         Assert.Equal(0, await RunSecondHelperProcessAsync());
@@ -64,34 +55,40 @@ public sealed class ResidentPipeTests : IDisposable
     }
 
     [Fact]
-    public async Task TraySetsUpPrintingThenExtensionEventsPrintAndReprintLastRepeatsTheLiveJob()
+    public async Task TraySetsUpPrintingThenExtensionEventsPrintOnlyForAnEntitledAccountAndReprintLastRepeatsTheLiveJob()
     {
-        using var lifetime = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-        var resident = ResidentHelper.RunAsync(dataDir, lifetime.Token);
+        // The headless Helper as its own process, pointed at this test's backend stand-in (whose account starts unpaid).
+        using var stub = TestSupport.StartStub();
+        helper = StartHelperProcess(stub.BaseAddress);
         var tray = new NamedPipeHelperTrayClient(dataDir);
-        await ReachableStatusAsync(tray);
+        await TestSupport.ReachableStatusAsync(tray);
 
         Assert.Contains((await tray.ListPrintersAsync()).Printers, printer => printer is { Name: "IxnoLia_Test", Availability: "available" });
+        Assert.Equal("printer_unavailable", (await tray.ConfigurePrinterAsync("IxnoLia_Missing", new PrintGeometry(50.8m, 25.4m, 203, false))).Code);
         Assert.True((await tray.ConfigurePrinterAsync("IxnoLia_Test", new PrintGeometry(50.8m, 25.4m, 203, false))).Ok);
         Assert.True((await tray.ConfigureTemplateAsync("system-basic-2x1-v1")).Ok);
         using var extension = await ConnectAsync();
         Assert.True(Ok(await HelloAsync(extension, capability)));
         Assert.Equal("live_printing_disabled", Code(await ExchangeAsync(extension, "submit_event", Sale("wn-1"))));
+        var pdfs = PdfCount();
         var test = await tray.PrintTestAsync();
         Assert.True(test.Ok, test.Code);
-        for (var attempt = 0; attempt < 120 && (await tray.GetSetupStatusAsync())?.State != "test_confirmation_required"; attempt++)
+        for (var attempt = 0; attempt < 120 && ((await tray.RecentJobsAsync()).Single().State != "submitted" || PdfCount() == pdfs); attempt++)
             await Task.Delay(250);
+        Assert.True(PdfCount() > pdfs);
+        Assert.False((await tray.GetStatusAsync()).LivePrintingEnabled);
         Assert.True((await tray.EnableLivePrintingAsync(test.JobId)).Ok);
+        Assert.True((await tray.GetStatusAsync()).LivePrintingEnabled);
         Assert.Equal("account_pairing_required", Code(await ExchangeAsync(extension, "submit_event", Sale("wn-1"))));
 
-        using var stub = new IxnoLia.BackendStub.BackendStub(5121);
-        stub.Start();
-        Assert.True((await new HelperAccountCoordinator(
-            new HelperAccountApiClient(new HttpClient { BaseAddress = stub.BaseAddress }),
-            new WindowsUserCredentialStore(Path.Combine(dataDir, "helper-device-credential.bin")),
-            new HelperAccountStateStore(Path.Combine(dataDir, "helper-account-state.json")),
-            new VisitingBrowser(),
-            delay: (_, token) => Task.Delay(50, token)).PairAsync()).Ok);
+        // Unpaid, the backend refuses live authorization with 403 entitlement_denied.
+        Assert.Equal(new HelperAccountResult(false, "helper_credential_invalid"), await TestSupport.Account(stub, dataDir).PairAsync());
+        Assert.Equal("helper_credential_invalid", Code(await ExchangeAsync(extension, "submit_event", Sale("wn-1"))));
+        var unpaid = await tray.GetStatusAsync();
+        Assert.Equal((HelperTrayState.NeedsAttention, "entitlement_denied", true, false),
+            (unpaid.State, unpaid.SafeReason, unpaid.AccountSignedIn, unpaid.EntitlementValid));
+
+        stub.Entitled = true;
         Assert.True(Ok(await ExchangeAsync(extension, "show_started",
             new { showSessionId = "session-1", showId = "show-1", startedAt = DateTimeOffset.UtcNow.ToString("O") })));
         var live = await ExchangeAsync(extension, "submit_event", Sale("wn-1"));
@@ -107,9 +104,7 @@ public sealed class ResidentPipeTests : IDisposable
         Assert.Equal(new[] { "live", "reprint" }, jobs.Select(job => job.Purpose.Split(':')[0]).OrderBy(purpose => purpose));
         Assert.All(jobs, job => Assert.Equal(("alice", 7L, "submitted"), (job.BuyerUsername, job.EventNumber ?? 0, job.State)));
         var status = await tray.GetStatusAsync();
-        Assert.Equal((true, SystemTemplateCatalog.Find("system-basic-2x1-v1")!.DisplayName), (status.ReadyForLiveEvents, status.Template));
-        lifetime.Cancel();
-        Assert.Equal(0, await resident);
+        Assert.Equal((true, true, SystemTemplateCatalog.Find("system-basic-2x1-v1")!.DisplayName), (status.ReadyForLiveEvents, status.EntitlementValid, status.Template));
     }
 
     [Fact]
@@ -147,31 +142,31 @@ public sealed class ResidentPipeTests : IDisposable
 
     private async Task<int> RunSecondHelperProcessAsync()
     {
-        var helper = Path.Combine(AppContext.BaseDirectory, "IxnoLia.PrintHelper.exe");
-        var mono = Type.GetType("Mono.Runtime") is not null;
-        using var process = Process.Start(new ProcessStartInfo(mono ? "mono" : helper,
-            (mono ? "\"" + helper + "\" " : "") + "--test-data-dir \"" + dataDir + "\"") { UseShellExecute = false })!;
+        using var process = StartHelperProcess(null);
         if (await Task.Run(() => process.WaitForExit(60_000))) return process.ExitCode;
         process.Kill();
         return -1;
     }
 
+    /// <summary>The headless resident as README starts it; IXNOLIA_HELPER_API points it at a backend.</summary>
+    private Process StartHelperProcess(Uri? backend)
+    {
+        var program = Path.Combine(AppContext.BaseDirectory, "IxnoLia.PrintHelper.exe");
+        var mono = Type.GetType("Mono.Runtime") is not null;
+        var start = new ProcessStartInfo(mono ? "mono" : program,
+            (mono ? "\"" + program + "\" " : "") + "--test-data-dir \"" + dataDir + "\"") { UseShellExecute = false };
+        if (backend is not null) start.EnvironmentVariables["IXNOLIA_HELPER_API"] = backend.ToString();
+        return Process.Start(start)!;
+    }
+
     private List<HelperStartupEntry> Startup() => JsonSerializer.Deserialize<List<HelperStartupEntry>>(
         File.ReadAllText(Path.Combine(dataDir, "helper-startup.json")), JsonDefaults.Options)!;
 
-    private static async Task<HelperTrayStatus> ReachableStatusAsync(NamedPipeHelperTrayClient client)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            var status = await client.GetStatusAsync();
-            if (status.State != HelperTrayState.Offline || attempt == 120) return status;
-            await Task.Delay(250);
-        }
-    }
+    private static int PdfCount() => Directory.Exists(PdfDirectory) ? Directory.GetFiles(PdfDirectory, "*.pdf").Length : 0;
 
     private async Task<NamedPipeClientStream> ConnectAsync()
     {
-        var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        var client = new NamedPipeClientStream(".", new HelperConfigurationStore(dataDir).Load().PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await client.ConnectAsync(2_000);
         return client;
     }
@@ -192,9 +187,4 @@ public sealed class ResidentPipeTests : IDisposable
     private static bool Ok(JsonElement reply) => reply.GetProperty("ok").GetBoolean();
 
     private static string? Code(JsonElement reply) => reply.GetProperty("code").GetString();
-
-    private sealed class VisitingBrowser : IHelperUrlLauncher
-    {
-        public void Open(string uri) => new HttpClient().GetAsync(uri).GetAwaiter().GetResult().Dispose();
-    }
 }

@@ -18,7 +18,7 @@ public sealed class StationTests : IDisposable
     [Fact]
     public async Task HeartbeatPostsPrinterAndVersionRecordsItsResultAndBacksOffWhileTheBackendIsDown()
     {
-        using var stub = Stub(5151);
+        using var stub = TestSupport.StartStub();
         var (credentials, _) = await PairAsync(stub);
         var statePath = Path.Combine(dataDir, "helper-heartbeat-state.json");
         var delays = new List<TimeSpan>();
@@ -47,7 +47,7 @@ public sealed class StationTests : IDisposable
     [Fact]
     public async Task LiveUsageReachesTheBackendOnceAfterAFailedAttemptIsRetriedWithItsSafeError()
     {
-        using var stub = Stub(5152);
+        using var stub = TestSupport.StartStub();
         var (credentials, _) = await PairAsync(stub);
         var store = new JobStore(Path.Combine(dataDir, "print-service.db"));
         await store.InitializeAsync();
@@ -83,7 +83,8 @@ public sealed class StationTests : IDisposable
     [Fact]
     public async Task VerifiedUpdateIsReadyAndItsInstallWaitsUntilTheProtectedShowEnds()
     {
-        using var stub = Stub(5153);
+        using var stub = TestSupport.StartStub();
+        stub.Entitled = true;
         var (credentials, account) = await PairAsync(stub);
         var update = await CheckedUpdateAsync(stub, credentials, account, new(stub.UpdatePublicKey), new TrustedPublisher(), new HttpClientHandler());
         Assert.Equal(new HelperUpdateSafeStatus("ready", "2.1.0", null), update.Status());
@@ -97,14 +98,14 @@ public sealed class StationTests : IDisposable
     }
 
     [Theory]
-    [InlineData(5154, false, "2.1.0", false, "failed", null, "update_signature_invalid")]
-    [InlineData(5155, true, "2.1.0", false, "failed", "2.1.0", "update_authenticode_invalid")]
-    [InlineData(5156, true, "2.1.0", true, "failed", "2.1.0", "update_hash_mismatch")]
-    [InlineData(5157, true, "2.0.0", false, "current", null, null)]
+    [InlineData(false, "2.1.0", false, "failed", null, "update_signature_invalid")]
+    [InlineData(true, "2.1.0", false, "failed", "2.1.0", "update_authenticode_invalid")]
+    [InlineData(true, "2.1.0", true, "failed", "2.1.0", "update_hash_mismatch")]
+    [InlineData(true, "2.0.0", false, "current", null, null)]
     public async Task UpdateCheckKeepsNothingItCannotVerifyAndIgnoresVersionsNotNewer(
-        int port, bool stubKey, string offered, bool tamper, string state, string? version, string? code)
+        bool stubKey, string offered, bool tamper, string state, string? version, string? code)
     {
-        using var stub = Stub(port);
+        using var stub = TestSupport.StartStub();
         stub.UpdateVersion = offered;
         var (credentials, account) = await PairAsync(stub);
         var update = await CheckedUpdateAsync(stub, credentials, account,
@@ -114,20 +115,12 @@ public sealed class StationTests : IDisposable
         Assert.Empty(Directory.Exists(updates) ? Directory.GetFiles(updates) : Array.Empty<string>());
     }
 
-    private static IxnoLia.BackendStub.BackendStub Stub(int port)
-    {
-        var stub = new IxnoLia.BackendStub.BackendStub(port);
-        stub.Start();
-        return stub;
-    }
-
     private async Task<(WindowsUserCredentialStore, HelperAccountCoordinator)> PairAsync(IxnoLia.BackendStub.BackendStub stub)
     {
-        var credentials = new WindowsUserCredentialStore(Path.Combine(dataDir, "helper-device-credential.bin"));
-        var account = new HelperAccountCoordinator(new HelperAccountApiClient(new HttpClient { BaseAddress = stub.BaseAddress }), credentials,
-            new HelperAccountStateStore(Path.Combine(dataDir, "helper-account-state.json")), new Browser(), delay: (_, token) => Task.Delay(50, token));
-        var paired = await account.PairAsync();
-        Assert.True(paired.Ok, paired.Code);
+        var account = TestSupport.Account(stub, dataDir);
+        await account.PairAsync();
+        var credentials = TestSupport.Credentials(dataDir);
+        Assert.True(credentials.Exists);
         return (credentials, account);
     }
 
@@ -155,11 +148,6 @@ public sealed class StationTests : IDisposable
     }
 
     private static (bool, string) Result(HelperAccountResult result) => (result.Ok, result.Code);
-
-    private sealed class Browser : IHelperUrlLauncher
-    {
-        public void Open(string uri) => new HttpClient().GetStringAsync(uri).GetAwaiter().GetResult();
-    }
 
     private sealed class TrustedPublisher : IAuthenticodeVerifier
     {

@@ -9,19 +9,16 @@ namespace IxnoLia.Tests;
 
 public sealed class TemplateSyncTests : IDisposable
 {
-    private static int nextPort = 5140;
     private static readonly (decimal? Width, decimal? Height, int Dpi) Stock = (50.8m, 25.4m, 203);
     private readonly string dataDir = Path.Combine(Path.GetTempPath(), "ixnolia-templates-" + Guid.NewGuid().ToString("N"));
-    private readonly IxnoLia.BackendStub.BackendStub stub = new(Interlocked.Increment(ref nextPort));
+    private readonly IxnoLia.BackendStub.BackendStub stub = TestSupport.StartStub();
     private readonly HttpClient http;
     private readonly TemplateCacheStore cache;
     private readonly HelperAccountStateStore states;
     private readonly JobStore jobs;
-    private string? accountId;
 
     public TemplateSyncTests()
     {
-        stub.Start();
         http = new HttpClient { BaseAddress = stub.BaseAddress };
         cache = new TemplateCacheStore(dataDir);
         states = new HelperAccountStateStore(Path.Combine(dataDir, "helper-account-state.json"));
@@ -90,7 +87,7 @@ public sealed class TemplateSyncTests : IDisposable
         await sync.SyncAsync(default);
         var runtime = Runtime();
         var frozen = await runtime.FreezeAsync(default);
-        var authorization = new CachedLiveAuthorization(accountId!, "active", Guid.NewGuid().ToString(), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddHours(1));
+        var authorization = new CachedLiveAuthorization(stub.AccountId, "active", Guid.NewGuid().ToString(), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddHours(1));
         await states.SaveAsync(new HelperAccountState(authorization, new ProtectedShowAuthorization("show-1", "show", DateTimeOffset.UtcNow, authorization, TemplateSet: frozen)));
 
         await Publish("auction", seed.Replace("\"xMm\":13,", "\"xMm\":14,"));
@@ -147,10 +144,9 @@ public sealed class TemplateSyncTests : IDisposable
 
     private async Task<TemplateSyncCoordinator> Coordinator(bool paired)
     {
-        var credentials = new WindowsUserCredentialStore(Path.Combine(dataDir, "helper-device-credential.bin"));
-        if (paired) await credentials.SaveAsync(await Pair(), default);
-        return new TemplateSyncCoordinator(new LiveTemplateSyncClient(http), credentials, cache, new LiveTemplateContractValidator(),
-            () => (Stock.Width, Stock.Height), token => TemplateCachePins.AllAsync(states, jobs, token), _ => Task.FromResult(accountId));
+        if (paired) await Pair();
+        return new TemplateSyncCoordinator(new LiveTemplateSyncClient(http), TestSupport.Credentials(dataDir), cache, new LiveTemplateContractValidator(),
+            () => (Stock.Width, Stock.Height), token => TemplateCachePins.AllAsync(states, jobs, token), _ => Task.FromResult<string?>(stub.AccountId));
     }
 
     private ShowTemplateRuntime Runtime() => new(cache, states,
@@ -159,21 +155,17 @@ public sealed class TemplateSyncTests : IDisposable
     private async Task<string> Pair()
     {
         await jobs.InitializeAsync();
-        var api = new HelperAccountApiClient(http);
-        var pairing = await api.StartPairingAsync("templates-test", default);
-        (await http.GetAsync(pairing.VerificationUri)).EnsureSuccessStatusCode();
-        var approved = await api.PollPairingAsync(pairing.PairingId, pairing.PollToken, default);
-        accountId = approved.AccountId;
-        return approved.DeviceToken!;
+        await TestSupport.Account(stub, dataDir).PairAsync();
+        return (await TestSupport.Credentials(dataDir).LoadAsync(default))!;
     }
 
     private async Task Publish(string role, string definition) =>
-        (await http.PostAsync($"stub/accounts/{accountId}/live-templates/{role}",
+        (await http.PostAsync($"stub/accounts/{stub.AccountId}/live-templates/{role}",
             new StringContent($"{{\"name\":\"{role} v2\",\"definition\":{definition}}}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
 
     private async Task<string> Seed()
     {
-        var token = await new WindowsUserCredentialStore(Path.Combine(dataDir, "helper-device-credential.bin")).LoadAsync(default);
+        var token = await TestSupport.Credentials(dataDir).LoadAsync(default);
         return (await new LiveTemplateSyncClient(http).FetchAsync(token!, null, default)).Response!.Templates[0].Definition!.Value.GetRawText();
     }
 
