@@ -196,7 +196,7 @@ internal sealed class HelperTrayApplicationContext : ApplicationContext
         }
         finally
         {
-            await RefreshNowAsync();
+            await TryRefreshNowAsync();
             this.printTestItem.Enabled = this.status.State != HelperTrayState.SetupRequired && this.status.Printer is not null;
         }
     }
@@ -237,10 +237,21 @@ internal sealed class HelperTrayApplicationContext : ApplicationContext
 
     private async Task SignOutAccountAsync()
     {
-        HelperAccountResult result = await this.accountPairer.UnpairAsync();
-        if (!result.Ok)
+        try
         {
-            MessageBox.Show("Sign out could not be completed while a protected show is active.",
+            HelperAccountResult result = await this.accountPairer.UnpairAsync();
+            if (!result.Ok)
+            {
+                MessageBox.Show("Sign out could not be completed while a protected show is active.",
+                    "IxnoLia Print Helper",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
+            }
+        }
+        catch (Exception exception) when (
+            exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            MessageBox.Show("Sign out could not be completed. Try again.",
                 "IxnoLia Print Helper",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Warning);
@@ -327,7 +338,7 @@ internal sealed class HelperTrayApplicationContext : ApplicationContext
 
     private async Task StopAsync(bool restart)
     {
-        await RefreshNowAsync();
+        await TryRefreshNowAsync();
         HelperTrayStopDecision decision = this.host.RequestStop(this.status, restart);
         if (decision.Allowed)
         {

@@ -162,28 +162,42 @@ internal sealed class HelperControlForm : Form
         }
 
         var geometry = new PrintGeometry(width.Value, height.Value, decimal.ToInt32(dpi.Value), landscape.Checked);
-        var result = await client.ConfigurePrinterAsync(selectedPrinter.Value.Name, geometry);
-        if (!result.Ok) { Warn(Friendly(result.Code)); return; }
-        result = await client.ConfigureTemplateAsync(selectedStock.Value.Id);
-        if (!result.Ok) Warn(Friendly(result.Code));
+        try
+        {
+            var result = await client.ConfigurePrinterAsync(selectedPrinter.Value.Name, geometry);
+            if (!result.Ok) { Warn(Friendly(result.Code)); return; }
+            result = await client.ConfigureTemplateAsync(selectedStock.Value.Id);
+            if (!result.Ok) Warn(Friendly(result.Code));
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            Warn(Friendly("helper_unavailable"));
+        }
         await RefreshAsync();
     }
 
     private async Task TestAsync()
     {
-        var result = await client.PrintTestAsync();
-        if (!result.Ok)
+        try
         {
-            Warn(Friendly(result.Code));
+            var result = await client.PrintTestAsync();
+            if (!result.Ok)
+            {
+                Warn(Friendly(result.Code));
+            }
+            else
+            {
+                MessageBox.Show(
+                    this,
+                    "The test label was durably queued by the Helper. Check the physical result before enabling live printing.",
+                    Text,
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+            }
         }
-        else
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            MessageBox.Show(
-                this,
-                "The test label was durably queued by the Helper. Check the physical result before enabling live printing.",
-                Text,
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Information);
+            Warn(Friendly("helper_unavailable"));
         }
 
         await RefreshAsync();
@@ -199,8 +213,15 @@ internal sealed class HelperControlForm : Form
             MessageBoxButtons.YesNo,
             MessageBoxIcon.Question) == DialogResult.Yes;
         if (!confirmed) return;
-        var result = await client.EnableLivePrintingAsync(pendingTestJobId);
-        if (!result.Ok) Warn(Friendly(result.Code));
+        try
+        {
+            var result = await client.EnableLivePrintingAsync(pendingTestJobId);
+            if (!result.Ok) Warn(Friendly(result.Code));
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            Warn(Friendly("helper_unavailable"));
+        }
         await RefreshAsync();
     }
 
@@ -221,15 +242,29 @@ internal sealed class HelperControlForm : Form
 
     private async Task SignOutAsync()
     {
-        var result = await account.UnpairAsync();
-        if (!result.Ok) Warn(Friendly(result.Code));
+        try
+        {
+            var result = await account.UnpairAsync();
+            if (!result.Ok) Warn(Friendly(result.Code));
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            Warn(Friendly("helper_unavailable"));
+        }
         await RefreshAsync();
     }
 
     private async Task SyncAsync()
     {
-        var result = await client.SyncLabelsAsync();
-        if (!result.Ok) Warn(Friendly(result.Code));
+        try
+        {
+            var result = await client.SyncLabelsAsync();
+            if (!result.Ok) Warn(Friendly(result.Code));
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            Warn(Friendly("helper_unavailable"));
+        }
         await RefreshAsync();
     }
 
@@ -242,8 +277,15 @@ internal sealed class HelperControlForm : Form
             MessageBoxButtons.YesNo,
             MessageBoxIcon.Question) == DialogResult.Yes;
         if (!confirmed) return;
-        var result = await client.ReprintLastAsync();
-        if (!result.Ok) Warn(Friendly(result.Code));
+        try
+        {
+            var result = await client.ReprintLastAsync();
+            if (!result.Ok) Warn(Friendly(result.Code));
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            Warn(Friendly("helper_unavailable"));
+        }
         await RefreshAsync();
     }
 
@@ -262,8 +304,16 @@ internal sealed class HelperControlForm : Form
 
     private async void CopyDiagnostics()
     {
-        Clipboard.SetText(HelperTrayDiagnostics.From(await client.GetStatusAsync()).ToString());
-        diagnosticStatus.Text = "Safe diagnostics copied.";
+        try
+        {
+            Clipboard.SetText(HelperTrayDiagnostics.From(await client.GetStatusAsync()).ToString());
+            diagnosticStatus.Text = "Safe diagnostics copied.";
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException
+            or System.Runtime.InteropServices.ExternalException)
+        {
+            diagnosticStatus.Text = "Safe diagnostics could not be copied.";
+        }
     }
 
     private void Warn(string message)
