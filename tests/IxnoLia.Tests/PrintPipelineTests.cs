@@ -64,6 +64,21 @@ public sealed class PrintPipelineTests
     }
 
     [Fact]
+    public async Task TheLegacyHeadingStopsBeforeTheBrandMark()
+    {
+        var template = await new SystemTemplateResolver(new PrintGeometry(30m, 20m, 203, false)).ResolveAsync(Sale(), CancellationToken.None);
+        async Task<Bitmap> Render(CanonicalEvent sale) =>
+            new(new MemoryStream((await new WindowsLabelRenderer().RenderAsync(sale, template, CancellationToken.None)).Bytes));
+        using var shortHeading = await Render(Sale() with { EventType = "giveaway", EventNumber = null });
+        using var longHeading = await Render(Sale() with { EventNumber = 1234567890 });
+
+        // The mark sits in the top-right corner: 2.5 mm margins, 5 mm square (20 and 40 pixels at 203 dpi).
+        for (var y = 20; y < 60; y++)
+            for (var x = 180; x < 220; x++)
+                Assert.Equal(shortHeading.GetPixel(x, y), longHeading.GetPixel(x, y));
+    }
+
+    [Fact]
     public async Task ATemplateForOtherStockIsRefused()
     {
         var store = await StoreAsync(Path.Combine(TestSupport.DataDirectory(), "print-service.db"));

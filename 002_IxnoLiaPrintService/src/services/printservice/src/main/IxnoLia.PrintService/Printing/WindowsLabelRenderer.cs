@@ -393,17 +393,17 @@ public sealed class WindowsLabelRenderer(string? logoDataUrl = null) : ILabelRen
         var printableBottom = height - outerMargin;
         var logoSize = Math.Min(PhysicalSize.Pixels(5.0m, template.Dpi), Math.Max(1, height - (2 * outerMargin)));
         DrawBrandMark(graphics, new RectangleF(width - outerMargin - logoSize, outerMargin, logoSize, logoSize));
-        DrawLine(fields.Heading, heading, Math.Min(template.Dpi / 5f, printableBottom - y));
+        DrawLine(fields.Heading, heading, Math.Min(template.Dpi / 5f, printableBottom - y), logoSize + gap);
         DrawLine(fields.ItemTitle, body, Math.Min(template.Dpi / 4f, printableBottom - y));
         DrawLine(fields.Party, body, Math.Min(template.Dpi / 5f, printableBottom - y));
         DrawLine(fields.Price, price, printableBottom - y);
         return;
 
-        void DrawLine(string? text, Font font, float heightAvailable)
+        void DrawLine(string? text, Font font, float heightAvailable, float markWidth = 0)
         {
             if (string.IsNullOrWhiteSpace(text) || heightAvailable <= 0) return;
             using var format = new StringFormat(StringFormatFlags.LineLimit) { Trimming = StringTrimming.EllipsisCharacter };
-            var bounds = new RectangleF(x, y, printableWidth, heightAvailable);
+            var bounds = new RectangleF(x, y, printableWidth - markWidth, heightAvailable);
             graphics.DrawString(text, font, ink, bounds, format);
             y += heightAvailable + gap;
         }
