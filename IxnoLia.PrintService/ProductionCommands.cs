@@ -296,8 +296,8 @@ public static class ProductionCommands
                         operatingSystem = Environment.OSVersion.VersionString,
                         architecture = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString(),
                         helperPath = release,
-                        helperVersion = HelperBuildMetadata.Read().Item1,
-                        buildCommit = HelperBuildMetadata.Read().Item2,
+                        helperVersion = HelperBuildMetadata.Read().Version,
+                        buildCommit = HelperBuildMetadata.Read().Commit,
                         package = release == null ? null : HelperPackageMetadata.Read(Path.GetDirectoryName(release)!),
                         extensionId = TryReadExtensionId(dataDirectory),
                         legacyRegistrations = legacy.StartupEntries.Select(entry => new { entry.Name, entry.Category, entry.Version }).ToArray(),
@@ -374,8 +374,8 @@ public static class ProductionCommands
             !System.Text.RegularExpressions.Regex.IsMatch(expectedCommit, @"^(?:[0-9a-f]{8,40}|unknown)$")) throw new InvalidDataException("expected_runtime_identity_invalid");
         var build = HelperBuildMetadata.Read();
         // The payload verifier can check its metadata, but the installed lifecycle state is owned by this executable.
-        if (!string.Equals(build.Item1, expectedVersion, StringComparison.Ordinal) ||
-            !string.Equals(build.Item2, expectedCommit, StringComparison.Ordinal)) throw new InvalidDataException("executing_runtime_identity_mismatch");
+        if (!string.Equals(build.Version, expectedVersion, StringComparison.Ordinal) ||
+            !string.Equals(build.Commit, expectedCommit, StringComparison.Ordinal)) throw new InvalidDataException("executing_runtime_identity_mismatch");
         var metadataPath = Path.Combine(source, "publish-metadata.json");
         if (!File.Exists(metadataPath)) throw new FileNotFoundException("publish_metadata_missing", metadataPath);
         using var metadata = JsonDocument.Parse(File.ReadAllText(metadataPath));

@@ -304,7 +304,7 @@ public static class ResidentHelper
                 printer,
                 pipelineSlot,
                 ReplaceActiveRuntime);
-            var (buildTag, buildFingerprint) = HelperBuildMetadata.Read();
+            var (buildVersion, buildCommit) = HelperBuildMetadata.Read();
             var developmentInstallation = NativeBridgeConfigurationStore
                 .InstalledDevelopmentHost(dataDirectory);
             var installation = new HelperInstallation(
@@ -356,8 +356,8 @@ public static class ResidentHelper
 
             diagnostics.Record("HELPER_PRINTER_PROBE_PENDING");
             var metadata = new ServiceMetadata(
-                buildTag,
-                buildFingerprint,
+                buildVersion,
+                buildCommit,
                 DateTimeOffset.UtcNow,
                 printer is null ? "unconfigured" : "physical",
                 printer?.QueueName,
@@ -437,7 +437,7 @@ public static class ResidentHelper
                 new HelperUpdateStateStore(
                     Path.Combine(dataDirectory, "helper-update-state.json")),
                 Path.Combine(dataDirectory, "Updates"),
-                buildTag,
+                buildVersion,
                 async token => (await account.StatusAsync(token)).ActiveProtectedShow,
                 (stage, reason, error) => diagnostics.Record(stage, reason: reason, error: error));
             var protocol = new NamedPipeProtocol(
