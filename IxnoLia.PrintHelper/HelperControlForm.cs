@@ -46,11 +46,11 @@ internal sealed class HelperControlForm : Form
             "system-basic-v1", "Custom / existing size", 50, 30, false)));
         stock.SelectedIndexChanged += (_, _) => ApplySelectedStock();
 
-        var signIn = Button("Sign In", (Func<Task>)(async () => await SignInAsync()));
-        var signOut = Button("Sign Out", (Func<Task>)(async () => await SignOutAsync()));
-        var refresh = Button("Refresh", (Func<Task>)(async () => await RefreshAsync()));
-        var syncLabels = Button("Sync Labels / Templates", (Func<Task>)(async () => await SyncAsync()));
-        var reprint = Button("Reprint Last", (Func<Task>)(async () => await ReprintAsync()));
+        var signIn = Button("Sign In", async () => await SignInAsync());
+        var signOut = Button("Sign Out", async () => await SignOutAsync());
+        var refresh = Button("Refresh", async () => await RefreshAsync());
+        var syncLabels = Button("Sync Labels / Templates", async () => await SyncAsync());
+        var reprint = Button("Reprint Last", async () => await ReprintAsync());
         save.Click += async (_, _) => await SaveAsync();
         test.Click += async (_, _) => await TestAsync();
         enable.Click += async (_, _) => await EnableAsync();

@@ -290,7 +290,7 @@ public sealed class WindowsLabelRenderer(string? logoDataUrl = null) : ILabelRen
     }
 
     private static RectangleF PixelRectangle(decimal x, decimal y, decimal width, decimal height, int dpi) =>
-        new((float)MmPixels(x, dpi), (float)MmPixels(y, dpi), MmPixels(width, dpi), MmPixels(height, dpi));
+        new(MmPixels(x, dpi), MmPixels(y, dpi), MmPixels(width, dpi), MmPixels(height, dpi));
 
     private static float MmPixels(decimal value, int dpi) =>
         (float)(value * dpi / 25.4m);
