@@ -104,11 +104,10 @@ internal sealed class HelperTrayApplicationContext : ApplicationContext
 
     private static ToolStripMenuItem InformationItem(string text)
     {
-        ToolStripMenuItem item = new(text)
+        return new ToolStripMenuItem(text)
         {
             Enabled = false
         };
-        return item;
     }
 
     private static Icon LoadBrandIcon()

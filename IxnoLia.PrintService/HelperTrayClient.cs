@@ -129,13 +129,11 @@ public sealed class NamedPipeHelperTrayClient : IHelperTrayLocalClient
             return new HelperTrayPrinterList(
                 Array.Empty<HelperTrayPrinter>(),
                 null);
-        var printersJson = payload.TryGetProperty("printers", out var printers)
-            ? printers
-            : default;
+        payload.TryGetProperty("printers", out var printers);
         var printersValue = printers.ValueKind == JsonValueKind.Undefined
             ? Array.Empty<HelperTrayPrinter>()
             : JsonSerializer.Deserialize<HelperTrayPrinter[]>(
-                printersJson,
+                printers,
                 JsonDefaults.Options) ?? Array.Empty<HelperTrayPrinter>();
         return new HelperTrayPrinterList(
             printersValue,

@@ -80,8 +80,7 @@ CREATE INDEX IF NOT EXISTS ix_usage_outbox_pending
     {
         var connection = new SqliteConnection(ConnectionString);
         await connection.OpenAsync(cancellationToken);
-        var command = connection.CreateCommand();
-        using var disposeCommand = command;
+        using var command = connection.CreateCommand();
         command.CommandText = "PRAGMA foreign_keys=ON; PRAGMA busy_timeout=5000;";
         await command.ExecuteNonQueryAsync(cancellationToken);
         return connection;
@@ -259,7 +258,7 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
             if(item.Status=="submitting")await TransitionAsync(item.Id,"unknown_submission","service_restarted_during_submission",cancellationToken);
             else
             {
-                var prior=item.Status=="rendering"?"retryable_failure":"retryable_failure";await TransitionAsync(item.Id,prior,"service_restarted_before_submission",cancellationToken);
+                await TransitionAsync(item.Id,"retryable_failure","service_restarted_before_submission",cancellationToken);
                 await TransitionAsync(item.Id,"queued","safe_restart_requeue",cancellationToken);
             }
         }
@@ -326,7 +325,7 @@ UPDATE jobs SET render_width_pixels=$width,render_height_pixels=$height,render_d
     {
         using var connection=await OpenAsync(cancellationToken);
         var c=connection.CreateCommand();c.CommandText="SELECT COUNT(*) FROM jobs";
-        var value=await c.ExecuteScalarAsync(cancellationToken);return (long)(value??0L);
+        return (long)(await c.ExecuteScalarAsync(cancellationToken)??0L);
     }
 
     public async Task<IReadOnlyList<UsageOutboxEvent>> PendingUsageAsync(int limit=20,CancellationToken cancellationToken=default)

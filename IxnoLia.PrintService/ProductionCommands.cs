@@ -167,13 +167,12 @@ public static class ProductionCommands
                             migration = new { startup = legacySnapshot.StartupCount, hosts = legacySnapshot.NativeHostCount, complete = true, details = migrationEvents.Take(20).ToArray() },
                             health = reply.RootElement
                         }, JsonDefaults.Options));
-                        var status = reply.RootElement;
-                        var runtime = status.GetProperty("payload");
-                        var pairing = runtime.TryGetProperty("authorization", out var authorization)
+                        var payload = reply.RootElement.GetProperty("payload");
+                        var pairing = payload.TryGetProperty("authorization", out var authorization)
                                       && authorization.ValueKind == JsonValueKind.Object
                                       && authorization.TryGetProperty("paired", out var paired) && paired.GetBoolean()
                             ? "paired" : "pairing_pending";
-                        var printer = runtime.TryGetProperty("runtime", out var runtimeState)
+                        var printer = payload.TryGetProperty("runtime", out var runtimeState)
                                       && runtimeState.ValueKind == JsonValueKind.Object
                                       && runtimeState.TryGetProperty("printerExists", out var exists) && exists.GetBoolean()
                             ? "configured" : "printer_pending";

@@ -294,8 +294,7 @@ public static class ResidentHelper
                     : "ready";
             }
 
-            HelperSetupCoordinator? setup = null;
-            setup = new HelperSetupCoordinator(
+            var setup = new HelperSetupCoordinator(
                 dataDirectory,
                 store,
                 new WinSpoolPrinterProvider(),
