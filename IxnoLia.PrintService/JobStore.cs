@@ -127,7 +127,7 @@ VALUES($job,'whatnot',$event,$purpose,$type,$show,$number,$title,$buyer,$price,$
                 return new(true,"accepted",jobId,value.EventId,"queued",null);
             }
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             await transaction!.RollbackAsync(cancellationToken);
             var existing = await FindByEventAsync(value.EventId,purpose,cancellationToken);

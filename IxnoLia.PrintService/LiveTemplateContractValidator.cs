@@ -54,7 +54,7 @@ public sealed partial class LiveTemplateContractValidator
         try
         {
             RejectRemoteAssets(root);
-            RequireInteger(root, "version", 8);
+            RequireInteger(root, "version", LiveTemplateContract.RequiredSchemaVersion);
             if (RequireString(root, "coordinateUnit") != "mm") throw new ValidationException("template_coordinate_unit_invalid");
             if (root.TryGetProperty("eventType", out var eventType) && (eventType.ValueKind != JsonValueKind.String || eventType.GetString() != expectedEventType)) throw new ValidationException("template_role_mismatch");
             var physical = RequireObject(root, "physicalSize");

@@ -175,8 +175,8 @@ public sealed partial class ShowTemplateRuntime : IShowTemplateFreezer, ILiveTem
 
     private static void EnsureStock(decimal width, decimal height, (decimal? Width, decimal? Height, int Dpi) stock)
     {
-        if ((stock.Width is { } w && Math.Abs(width - w) > .01m) ||
-            (stock.Height is { } h && Math.Abs(height - h) > .01m))
+        if ((stock.Width is { } w && Math.Abs(width - w) > LiveTemplateContractValidator.StockToleranceMm) ||
+            (stock.Height is { } h && Math.Abs(height - h) > LiveTemplateContractValidator.StockToleranceMm))
             throw new ShowTemplateException("template_stock_mismatch");
     }
 

@@ -290,7 +290,7 @@ public sealed class TemplateCacheStore
                 "selected",
                 selection.TemplateId,
                 selection.TemplateName,
-                8,
+                LiveTemplateContract.RequiredSchemaVersion,
                 selection.ContentHash,
                 selection.ParsedUpdatedAt,
                 definitionPath,
@@ -394,15 +394,15 @@ public sealed class TemplateCacheStore
         }
         var content = await System.IO.File.ReadAllBytesAsync(priorDefinition, cancellationToken);
         using var document = JsonDocument.Parse(content);
-        var selection = new LiveTemplateSelection(roleName, "selected", priorEntry.TemplateId, priorEntry.TemplateName, null, priorEntry.UpdatedAt?.UtcDateTime.ToString("O", CultureInfo.InvariantCulture), 8, priorEntry.ContentHash, document.RootElement.Clone(), Array.Empty<LiveTemplateAsset>());
+        var selection = new LiveTemplateSelection(roleName, "selected", priorEntry.TemplateId, priorEntry.TemplateName, null, priorEntry.UpdatedAt?.UtcDateTime.ToString("O", CultureInfo.InvariantCulture), LiveTemplateContract.RequiredSchemaVersion, priorEntry.ContentHash, document.RootElement.Clone(), Array.Empty<LiveTemplateAsset>());
         var root = document.RootElement;
         if (!(root.TryGetProperty("physicalSize", out var ps) &&
             ps.TryGetProperty("widthMm", out var widthElement) &&
             widthElement.TryGetDecimal(out var width) &&
             ps.TryGetProperty("heightMm", out var heightElement) &&
             heightElement.TryGetDecimal(out var height)) ||
-            (stockWidthMm is not null && Math.Abs(width - stockWidthMm.Value) > 0.01m) ||
-            (stockHeightMm is not null && Math.Abs(height - stockHeightMm.Value) > 0.01m))
+            (stockWidthMm is not null && Math.Abs(width - stockWidthMm.Value) > LiveTemplateContractValidator.StockToleranceMm) ||
+            (stockHeightMm is not null && Math.Abs(height - stockHeightMm.Value) > LiveTemplateContractValidator.StockToleranceMm))
         {
             return null;
         }
