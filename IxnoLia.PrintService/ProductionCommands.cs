@@ -388,8 +388,8 @@ public static class ProductionCommands
             var expectedPrefix = expectedVersion + "+";
             var commit = version.ProductVersion?.StartsWith(expectedPrefix, StringComparison.Ordinal) == true
                 ? version.ProductVersion[expectedPrefix.Length..] : null;
-            var wildcardCommit = commit != null && (expectedCommit == "unknown" || commit.Equals(expectedCommit, StringComparison.Ordinal) || commit.StartsWith(expectedCommit, StringComparison.Ordinal));
-            if (version.FileVersion != expectedVersion+".0" || !wildcardCommit) throw new InvalidDataException("payload_binary_identity_mismatch");
+            var commitMatches = commit != null && (expectedCommit == "unknown" || commit.Equals(expectedCommit, StringComparison.Ordinal) || commit.StartsWith(expectedCommit, StringComparison.Ordinal));
+            if (version.FileVersion != expectedVersion+".0" || !commitMatches) throw new InvalidDataException("payload_binary_identity_mismatch");
         }
     }
 

@@ -337,9 +337,9 @@ public sealed class WindowsLabelRenderer(string? logoDataUrl = null) : ILabelRen
         using var ink = new SolidBrush(Color.Black);
         using var format = new StringFormat(StringFormatFlags.NoWrap | StringFormatFlags.LineLimit) { Trimming = StringTrimming.EllipsisCharacter };
         var logo = Math.Min(layout.Heading.Height, PhysicalSize.Pixels(5, template.Dpi));
-        var markArea = new RectangleF(layout.Heading.X, layout.Heading.Y,
+        var headingArea = new RectangleF(layout.Heading.X, layout.Heading.Y,
             layout.Heading.Width - logo - PhysicalSize.Pixels(0.8m, template.Dpi), layout.Heading.Height);
-        graphics.DrawString(fields.Heading, heading, ink, markArea, format);
+        graphics.DrawString(fields.Heading, heading, ink, headingArea, format);
         DrawBrandMark(graphics, new RectangleF(layout.Heading.Right - logo, layout.Heading.Top, logo, logo));
         if (fields.Title is not null) graphics.DrawString(fields.Title, metadata, ink, layout.Title, format);
         if (fields.Party is not null) graphics.DrawString(fields.Party, metadata, ink, layout.Party, format);
