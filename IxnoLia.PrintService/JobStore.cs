@@ -20,13 +20,12 @@ public sealed class JobStore
     {
         get
         {
-            var builder = new SqliteConnectionStringBuilder
+            return new SqliteConnectionStringBuilder
             {
                 DataSource = _databasePath,
                 Mode = SqliteOpenMode.ReadWriteCreate,
                 Pooling = false
-            };
-            return builder.ToString();
+            }.ToString();
         }
     }
 
