@@ -102,7 +102,7 @@ public sealed class NativeBridgeConfigurationStore(
         }
         catch (Exception exception) when (exception is IOException
             or JsonException or InvalidOperationException
-            or KeyNotFoundException)
+            or KeyNotFoundException or InvalidDataException)
         {
             return false;
         }

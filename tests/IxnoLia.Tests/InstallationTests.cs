@@ -109,6 +109,23 @@ public sealed class InstallationTests : IDisposable
     }
 
     [Theory]
+    [InlineData("IxnoLia.Test.pipe", true)]
+    [InlineData("", false)]
+    public void ALegacyDevelopmentIdentityMovesToTheDevelopmentFilesOnlyWhenItIsValid(string pipeName, bool migrated)
+    {
+        var data = TestSupport.DataDirectory(Path.Combine(root, "data"));
+        var legacy = new NativeBridgeConfigurationStore(data, production: true);
+        File.WriteAllText(legacy.ConfigurationPath, JsonSerializer.Serialize(new NativeBridgeConfiguration(TestSupport.ExtensionId, pipeName, "AA=="), JsonDefaults.Options));
+        File.WriteAllText(legacy.ManifestPath, JsonSerializer.Serialize(new
+        {
+            name = NativeBridgeConfigurationStore.DevelopmentHostName, allowed_origins = new[] { "chrome-extension://" + TestSupport.ExtensionId + "/" }
+        }));
+
+        Assert.Equal(migrated, NativeBridgeConfigurationStore.MigrateLegacyDevelopmentIdentity(data));
+        Assert.Equal(migrated, new NativeBridgeConfigurationStore(data).Exists);
+    }
+
+    [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public async Task LegacyCredentialMovesIntoTheV2StoreAndRollsBack(bool v2CredentialExists)
