@@ -161,6 +161,7 @@ public static class ResidentHelper
         });
         HelperConfiguration? config = null;
         LocalPrintConfiguration? printer = null;
+        byte[]? capability = null;
         var configurationHealth = "ready";
         try
         {
@@ -190,7 +191,6 @@ public static class ResidentHelper
                 }
                 return bridgeStore.UnprotectCapability(bridgeConfiguration);
             };
-            byte[]? capability = null;
             if (bridgeStore.Exists)
             {
                 try
@@ -573,6 +573,12 @@ public static class ResidentHelper
         finally
         {
             lifetimeRegistration.Dispose();
+            // A startup step that throws after the loops started stops them too.
+            lifetime.Cancel();
+            if (capability is not null)
+            {
+                CryptographicOperations.ZeroMemory(capability);
+            }
         }
     }
 
