@@ -217,6 +217,7 @@ public sealed class HelperUpdateCoordinator(
     {
         await gate.WaitAsync(cancellationToken);
         HelperUpdateManifest? manifest = null;
+        var ready = state.VerificationState == "ready" ? state : null;
         try
         {
             var token = await credentials.LoadAsync(cancellationToken);
@@ -249,7 +250,9 @@ public sealed class HelperUpdateCoordinator(
         }
         catch (Exception error) when (error is HelperUpdateException or IOException or UnauthorizedAccessException or CryptographicException)
         {
-            Fail(error, manifest?.Version, error is HelperUpdateException ? null : "update_storage_unavailable");
+            // A failed check leaves a verified installer that is still there ready, and its deferred install pending.
+            if (ready is not null && File.Exists(ready.InstallerPath)) Save(ready);
+            else Fail(error, manifest?.Version, error is HelperUpdateException ? null : "update_storage_unavailable");
             return false;
         }
         finally { gate.Release(); }

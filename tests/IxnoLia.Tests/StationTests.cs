@@ -92,6 +92,9 @@ public sealed class StationTests : IDisposable
         Assert.True((await account.BeginShowAsync("session-1", "show-1", DateTimeOffset.UtcNow)).Ok);
         Assert.Equal((true, "update_deferred"), Result(await update.InstallAsync(CancellationToken.None)));
         Assert.True(new HelperUpdateStateStore(Path.Combine(dataDir, "helper-update-state.json")).Load().InstallPending);
+        // A later check that cannot reach the backend keeps the verified installer and its deferred install.
+        update = await CheckedUpdateAsync(stub, credentials, account, new(stub.UpdatePublicKey), new TrustedPublisher(), new HttpClientHandler(), new FailingOnce());
+        Assert.Equal(new HelperUpdateSafeStatus("ready", "2.1.0", null), update.Status());
         Assert.True((await account.EndShowAsync("session-1", DateTimeOffset.UtcNow)).Ok);
         // After the show the install goes ahead; the stand-in payload is no program, so starting it fails with its code.
         Assert.Equal((false, "update_launch_failed"), Result(await update.InstallAsync(CancellationToken.None)));
@@ -125,11 +128,12 @@ public sealed class StationTests : IDisposable
     }
 
     private async Task<HelperUpdateCoordinator> CheckedUpdateAsync(IxnoLia.BackendStub.BackendStub stub, IHelperCredentialStore credentials,
-        HelperAccountCoordinator account, Ed25519ManifestSignatureVerifier signatures, IAuthenticodeVerifier authenticode, HttpMessageHandler download)
+        HelperAccountCoordinator account, Ed25519ManifestSignatureVerifier signatures, IAuthenticodeVerifier authenticode, HttpMessageHandler download,
+        HttpMessageHandler? api = null)
     {
         using var run = new CancellationTokenSource();
         var update = new HelperUpdateCoordinator(
-            new HelperUpdateHttpSource(new HttpClient { BaseAddress = stub.BaseAddress }, new HttpClient(download)),
+            new HelperUpdateHttpSource(new HttpClient(api ?? new HttpClientHandler()) { BaseAddress = stub.BaseAddress }, new HttpClient(download)),
             signatures, authenticode, new HelperUpdateLauncher(), credentials,
             new HelperUpdateStateStore(Path.Combine(dataDir, "helper-update-state.json")), Path.Combine(dataDir, "Updates"),
             HelperBuildMetadata.Read().Version, async token => (await account.StatusAsync(token)).ActiveProtectedShow, (_, _, _) => { },
