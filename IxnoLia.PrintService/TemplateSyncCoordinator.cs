@@ -92,6 +92,11 @@ public sealed class TemplateSyncCoordinator
         {
             return Failed(previous, checkedAt, current, "template_cache_promotion_failed");
         }
+        catch (Exception)
+        {
+            Failed(previous, checkedAt, current, "template_sync_unavailable");
+            throw;
+        }
         finally
         {
             gate.Release();

@@ -114,6 +114,12 @@ public sealed class TemplateSyncTests : IDisposable
 
         var sync = await Coordinator(paired: true);
         var good = await sync.SyncAsync(default);
+        // A sync cancelled while it runs (the tray's request ends) is recorded as failed, not left syncing.
+        using var cancel = new CancellationTokenSource();
+        var cancelled = new TemplateSyncCoordinator(new LiveTemplateSyncClient(http), TestSupport.Credentials(dataDir), cache, new LiveTemplateContractValidator(),
+            () => (Stock.Width, Stock.Height), null, _ => { cancel.Cancel(); return Task.FromResult<string?>(stub.AccountId); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled.SyncAsync(cancel.Token));
+        Assert.Equal(("failed", true), (cancelled.Status().TemplateSyncState, cancelled.Status().PreviousCacheRetained));
         stub.Dispose();
         var offline = await sync.SyncAsync(default);
         Assert.Equal((false, "failed", "template_sync_offline"), (offline.Ok, offline.State, offline.Code));
