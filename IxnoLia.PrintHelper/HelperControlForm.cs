@@ -8,6 +8,7 @@ internal sealed class HelperControlForm : Form
     private readonly IHelperTrayLocalClient client;
     private readonly IHelperTrayAccountPairer account;
     private bool loading;
+    private bool reload;
     private string? pendingTestJobId;
 
     private readonly ComboBox printer = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
@@ -80,7 +81,7 @@ internal sealed class HelperControlForm : Form
 
     private async Task RefreshAsync()
     {
-        if (loading) return;
+        if (loading) { reload = true; return; }
         loading = true;
         UseWaitCursor = true;
         try
@@ -151,6 +152,8 @@ internal sealed class HelperControlForm : Form
             UseWaitCursor = false;
             loading = false;
         }
+        // An action that finished during this refresh asked for another, so the form shows its result.
+        if (reload) { reload = false; await RefreshAsync(); }
     }
 
     private async Task SaveAsync()

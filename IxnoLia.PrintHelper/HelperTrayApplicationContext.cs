@@ -370,6 +370,7 @@ internal sealed class HelperTrayApplicationContext : ApplicationContext
             or System.Security.SecurityException)
         {
             this.status = HelperTrayStatus.Offline("helper_unavailable");
+            ApplyStatus();
         }
     }
 
