@@ -133,6 +133,28 @@ public sealed class ResidentPipeTests : IDisposable
         Assert.Equal(4, calls);
     }
 
+    [Fact]
+    public async Task AStartupStepThatFailsAfterTheStationLoopsStartedStopsThem()
+    {
+        // A template cache whose current.json lacks its selection version fails startup after the account, heartbeat and usage loops started.
+        var cache = new TemplateCacheStore(dataDir);
+        Directory.CreateDirectory(cache.RootPath);
+        File.WriteAllText(cache.CurrentPath, "{\"schemaVersion\":1,\"roles\":[{\"role\":\"auction\"},{\"role\":\"followers_giveaway\"},{\"role\":\"buyers_giveaway\"}]}");
+        await TestSupport.Credentials(dataDir).SaveAsync("device-token", CancellationToken.None);
+        Assert.Equal(1, await ResidentHelper.RunAsync(dataDir));
+
+        // A usage event queued after the failed start is never attempted: no usage loop is left polling.
+        using var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(dataDir, "print-service.db")};Pooling=False");
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = "INSERT INTO usage_outbox(usage_event_id,job_id,event_id,operation_id,source,print_type,printed_at,quantity,status) " +
+            "VALUES('usage-1','job-1','wn-1','job-1','live_selling','auction','2026-01-01T00:00:00Z',1,'pending')";
+        await command.ExecuteNonQueryAsync();
+        await Task.Delay(UsageAccountingCoordinator.PollInterval + TimeSpan.FromSeconds(3));
+        command.CommandText = "SELECT attempt_count FROM usage_outbox";
+        Assert.Equal(0L, await command.ExecuteScalarAsync());
+    }
+
     private static object Sale(string eventId) => new
     {
         eventId, source = "whatnot", eventType = "auction_sale", showId = "show-1", eventNumber = 7, itemTitle = "Vintage mug",
